@@ -28,11 +28,11 @@ public static class Setup
             Hashtable states = File.Exists(args[3]) ? Load(args[3]) : new Hashtable();
             if (args[0] == "install")
             {
-                Install(args[1], args[2], states);
+                Install(args[1], Path.GetFullPath(args[2]), states);
             }
             else
             {
-                Uninstall(args[1], args[2], states);
+                Uninstall(args[1], Path.GetFullPath(args[2]), states);
             }
             using (FileStream stream = File.Create(args[3]))
             {
@@ -113,6 +113,8 @@ public static class Setup
             {
                 Installer installer = (Installer)Activator.CreateInstance(type);
                 installer.Context = new InstallContext(null, new[] { "InstallPath=" + installPath });
+                // Mono's InstallContext lowers the case of the values it parses: put the path back.
+                installer.Context.Parameters["InstallPath"] = installPath;
                 yield return installer;
             }
         }
