@@ -1,0 +1,2 @@
+#!/bin/sh
+# The example's F# project (the ISP add-on refuses F# projects).
