@@ -45,30 +45,11 @@ namespace Microsoft.VisualStudio.Shell
                 CommandChanged += changeHandler;
         }
 
-        public OleMenuCommand(EventHandler invokeHandler, EventHandler changeHandler, EventHandler beforeQueryStatus, CommandID id)
-            : this(invokeHandler, changeHandler, id)
-        {
-            BeforeQueryStatus += beforeQueryStatus;
-        }
-
-        public event EventHandler BeforeQueryStatus;
-
-        /// <summary>The command's text (for a combo, the list command's id goes in ParametersDescription).</summary>
+        /// <summary>The command's text.</summary>
         public virtual string Text
         {
             get { return _text; }
             set { if (_text != value) { _text = value; OnCommandChanged(EventArgs.Empty); } }
-        }
-
-        public string ParametersDescription { get; set; }
-
-        public override int OleStatus
-        {
-            get
-            {
-                BeforeQueryStatus?.Invoke(this, EventArgs.Empty);
-                return base.OleStatus;
-            }
         }
 
         public override void Invoke(object inArg) { Invoke(inArg, IntPtr.Zero); }
@@ -79,13 +60,12 @@ namespace Microsoft.VisualStudio.Shell
         }
     }
 
-    public partial class OleMenuCommandService : IMenuCommandService, IServiceProvider
+    public partial class OleMenuCommandService : IMenuCommandService
     {
-        private readonly IServiceProvider _serviceProvider;
         private readonly List<MenuCommand> _commands = new List<MenuCommand>();
         private readonly DesignerVerbCollection _verbs = new DesignerVerbCollection();
 
-        public OleMenuCommandService(IServiceProvider serviceProvider) { _serviceProvider = serviceProvider; }
+        public OleMenuCommandService(IServiceProvider serviceProvider) { }
 
         public DesignerVerbCollection Verbs { get { return _verbs; } }
 
@@ -95,14 +75,12 @@ namespace Microsoft.VisualStudio.Shell
                 throw new ArgumentException("A command with this id is already registered: " + command.CommandID);
             lock (_commands)
                 _commands.Add(command);
-            CommandsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public void RemoveCommand(MenuCommand command)
         {
             lock (_commands)
                 _commands.Remove(command);
-            CommandsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public MenuCommand FindCommand(CommandID commandID)
@@ -131,18 +109,11 @@ namespace Microsoft.VisualStudio.Shell
 
         public void ShowContextMenu(CommandID menuID, int x, int y) { }
 
-        public object GetService(Type serviceType)
-        {
-            return _serviceProvider == null ? null : _serviceProvider.GetService(serviceType);
-        }
-
         // host's side
         /// <summary>The registered commands, in the order they were added.</summary>
         public IList<MenuCommand> Commands
         {
             get { lock (_commands) return _commands.ToList(); }
         }
-
-        public event EventHandler CommandsChanged;
     }
 }

@@ -17,19 +17,7 @@ namespace EnvDTE
     public enum vsStatusAnimation
     {
         vsStatusAnimationGeneral = 0,
-        vsStatusAnimationPrint = 1,
-        vsStatusAnimationSave = 2,
-        vsStatusAnimationDeploy = 3,
-        vsStatusAnimationSync = 4,
         vsStatusAnimationBuild = 5,
-        vsStatusAnimationFind = 6,
-    }
-
-    public enum vsBuildState
-    {
-        vsBuildStateNotStarted = 1,
-        vsBuildStateInProgress = 2,
-        vsBuildStateDone = 3,
     }
 
     public enum dbgDebugMode
@@ -90,8 +78,6 @@ namespace EnvDTE
             ProgressTotal = InProgress ? Total : 0;
             OnChanged();
         }
-
-        public void Clear() { Text = ""; }
 
         // host's side: what the status bar shows, and a hook raised on every change (any thread)
         public bool Animating { get; private set; }
@@ -193,8 +179,6 @@ namespace EnvDTE
         }
 
         public string CanonicalName { get; private set; }
-        public string DisplayName { get { return CanonicalName; } }
-        public int FileCount { get { return _files().Length; } }
 
         /// <summary>object[] of "file:///" + full path strings.</summary>
         public object FileURLs { get { return _files().Select(f => (object)("file:///" + f)).ToArray(); } }
@@ -234,7 +218,6 @@ namespace EnvDTE
         public string PlatformName { get; private set; }
         public Properties Properties { get; private set; }
         public OutputGroups OutputGroups { get; private set; }
-        public bool IsBuildable { get { return true; } }
     }
 
     public partial class ConfigurationManager
@@ -300,7 +283,6 @@ namespace EnvDTE
         public string Kind { get; private set; }
         public string UniqueName { get; private set; }
         public string FullName { get; private set; }
-        public string FileName { get { return FullName; } }
         public object Object { get; set; }
         public Globals Globals { get; private set; }
         public ConfigurationManager ConfigurationManager { get; private set; }
@@ -355,11 +337,6 @@ namespace EnvDTE
 
         /// <summary>object[] of the unique names of the startup projects (null when none).</summary>
         public object StartupProjects { get; set; }
-
-        public vsBuildState BuildState { get; protected set; } = vsBuildState.vsBuildStateNotStarted;
-
-        /// <summary>Number of projects that failed in the last build.</summary>
-        public int LastBuildInfo { get; protected set; }
     }
 
     public partial class Solution
@@ -376,14 +353,11 @@ namespace EnvDTE
 
         public EnvDTE80.DTE2 DTE { get { return _dte; } }
         public string FullName { get; set; } = "";
-        public string FileName { get { return FullName; } }
         public bool IsOpen { get; private set; }
         public int Count { get { return Projects.Count; } }
         public Projects Projects { get; private set; }
         public Globals Globals { get; private set; }
         public SolutionBuild SolutionBuild { get; private set; }
-
-        public Project Item(object index) { return Projects.Item(index); }
 
         /// <summary>Opens a solution file through the loader the host installed (Loader).</summary>
         public void Open(string FileName)

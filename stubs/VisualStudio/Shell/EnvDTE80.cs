@@ -26,8 +26,6 @@ namespace EnvDTE80
         public Events Events { get; private set; }
         public StatusBar StatusBar { get; private set; }
         public EnvDTE.Debugger Debugger { get; private set; }
-        public string Version { get { return "10.0"; } }
-        public string Name { get { return "Microsoft Visual Studio"; } }
     }
 
     public partial class SolutionBuild2 : SolutionBuild
@@ -43,7 +41,6 @@ namespace EnvDTE80
             if (project == null)
                 throw new ArgumentException("No project named " + ProjectUniqueName);
 
-            BuildState = vsBuildState.vsBuildStateInProgress;
             System.Threading.Thread thread = new System.Threading.Thread(() =>
             {
                 bool success;
@@ -51,8 +48,6 @@ namespace EnvDTE80
                 {
                     try { success = project.BuildAction != null && project.BuildAction(); }
                     catch (Exception) { success = false; }
-                    LastBuildInfo = success ? 0 : 1;
-                    BuildState = vsBuildState.vsBuildStateDone;
                 }
                 Configuration configuration = project.ConfigurationManager.ActiveConfiguration;
                 _dte.Events.BuildEvents.RaiseOnBuildProjConfigDone(project.UniqueName,

@@ -115,12 +115,6 @@ namespace Microsoft.VisualStudio.Shell.StandIn
         internal void RaiseToolWindowCreated(ToolWindowPane pane) { ToolWindowCreated?.Invoke(this, new ToolWindowEventArgs(pane)); }
 
         internal void RaiseToolWindowShown(ToolWindowPane pane) { ToolWindowShown?.Invoke(this, new ToolWindowEventArgs(pane)); }
-
-        /// <summary>The option pages a package type registers (ProvideOptionPage), for Tools > Options.</summary>
-        public static IEnumerable<ProvideOptionPageAttribute> OptionPages(Type packageType)
-        {
-            return packageType.GetCustomAttributes(typeof(ProvideOptionPageAttribute), true).Cast<ProvideOptionPageAttribute>();
-        }
     }
 
     public partial class ToolWindowEventArgs : EventArgs

@@ -12,9 +12,7 @@ namespace Microsoft.VisualStudio
     {
         public const int S_OK = 0;
         public const int S_FALSE = 1;
-        public const int E_FAIL = unchecked((int)0x80004005);
         public const int E_INVALIDARG = unchecked((int)0x80070057);
-        public const uint VSITEMID_NIL = 0xFFFFFFFF;
         public const uint VSITEMID_ROOT = 0xFFFFFFFE;
     }
 
@@ -46,7 +44,6 @@ namespace Microsoft.VisualStudio.Shell.Interop
 
     public enum __VSHPROPID
     {
-        VSHPROPID_Name = -2012,
         VSHPROPID_ExtObject = -2027,
     }
 
@@ -69,7 +66,7 @@ namespace Microsoft.VisualStudio.Shell.Interop
 
     /// <summary>
     /// The stand-in's hierarchy of one project: its root answers VSHPROPID_ExtObject (the
-    /// automation Project) and VSHPROPID_Name.
+    /// automation Project).
     /// </summary>
     public partial class Hierarchy : IVsHierarchy
     {
@@ -84,8 +81,6 @@ namespace Microsoft.VisualStudio.Shell.Interop
                 return VSConstants.E_INVALIDARG;
             if (propid == (int)__VSHPROPID.VSHPROPID_ExtObject)
                 pvar = Project;
-            else if (propid == (int)__VSHPROPID.VSHPROPID_Name)
-                pvar = Project.Name;
             else
                 return VSConstants.E_INVALIDARG;
             return VSConstants.S_OK;

@@ -166,67 +166,35 @@ namespace Microsoft.VisualStudio.Shell
 
     public abstract partial class RegistrationAttribute : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
+    // The registration attributes: Visual Studio reads them when the package is installed; the
+    // stand-in only keeps them (ProvideOptionPage and ProvideToolWindow tell the host what to show).
+    [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class PackageRegistrationAttribute : RegistrationAttribute
     {
         public bool UseManagedResourcesOnly { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class InstalledProductRegistrationAttribute : RegistrationAttribute
     {
-        public InstalledProductRegistrationAttribute(string productName, string productDetails, string productId)
-        {
-            ProductName = productName;
-            ProductDetails = productDetails;
-            ProductId = productId;
-        }
+        public InstalledProductRegistrationAttribute(string productName, string productDetails, string productId) { }
 
-        public string ProductName { get; private set; }
-        public string ProductDetails { get; private set; }
-        public string ProductId { get; private set; }
         public short IconResourceID { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed partial class ProvideLoadKeyAttribute : RegistrationAttribute
     {
-        public ProvideLoadKeyAttribute(string minimumEdition, string productVersion, string productName, string companyName, short resourceId)
-        {
-            MinimumEdition = minimumEdition;
-            ProductVersion = productVersion;
-            ProductName = productName;
-            CompanyName = companyName;
-            ResourceId = resourceId;
-        }
-
-        public string MinimumEdition { get; private set; }
-        public string ProductVersion { get; private set; }
-        public string ProductName { get; private set; }
-        public string CompanyName { get; private set; }
-        public short ResourceId { get; private set; }
+        public ProvideLoadKeyAttribute(string minimumEdition, string productVersion, string productName, string companyName, short resourceId) { }
     }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class ProvideMenuResourceAttribute : RegistrationAttribute
     {
-        public ProvideMenuResourceAttribute(short resourceID, int version)
-        {
-            ResourceID = resourceID.ToString();
-            Version = version;
-        }
-
-        public ProvideMenuResourceAttribute(string resourceID, int version)
-        {
-            ResourceID = resourceID;
-            Version = version;
-        }
-
-        public string ResourceID { get; private set; }
-        public int Version { get; private set; }
+        public ProvideMenuResourceAttribute(short resourceID, int version) { }
     }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed partial class ProvideToolWindowAttribute : RegistrationAttribute
     {
         public ProvideToolWindowAttribute(Type toolType) { ToolType = toolType; }
@@ -236,7 +204,7 @@ namespace Microsoft.VisualStudio.Shell
         public string Window { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed partial class ProvideOptionPageAttribute : RegistrationAttribute
     {
         public ProvideOptionPageAttribute(Type pageType, string categoryName, string pageName, short categoryResourceID, short pageNameResourceID, bool supportsAutomation)
@@ -244,25 +212,11 @@ namespace Microsoft.VisualStudio.Shell
             PageType = pageType;
             CategoryName = categoryName;
             PageName = pageName;
-            CategoryResourceID = categoryResourceID;
-            PageNameResourceID = pageNameResourceID;
-            SupportsAutomation = supportsAutomation;
         }
 
         public Type PageType { get; private set; }
         public string CategoryName { get; private set; }
         public string PageName { get; private set; }
-        public short CategoryResourceID { get; private set; }
-        public short PageNameResourceID { get; private set; }
-        public bool SupportsAutomation { get; private set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = true)]
-    public sealed partial class ProvideAutoLoadAttribute : RegistrationAttribute
-    {
-        public ProvideAutoLoadAttribute(string cmdUiContextGuid) { LoadGuid = new Guid(cmdUiContextGuid); }
-
-        public Guid LoadGuid { get; private set; }
     }
 }
 
@@ -280,11 +234,9 @@ namespace Microsoft.VisualStudio.Shell.Interop
         public WindowFrame(Microsoft.VisualStudio.Shell.ToolWindowPane pane) { Pane = pane; }
 
         public Microsoft.VisualStudio.Shell.ToolWindowPane Pane { get; private set; }
-        public bool IsVisible { get; private set; }
 
         public int Show()
         {
-            IsVisible = true;
             if (StandIn.Ide.Current != null)
                 StandIn.Ide.Current.RaiseToolWindowShown(Pane);
             return VSConstants.S_OK;
@@ -292,7 +244,6 @@ namespace Microsoft.VisualStudio.Shell.Interop
 
         public int Hide()
         {
-            IsVisible = false;
             return VSConstants.S_OK;
         }
     }
