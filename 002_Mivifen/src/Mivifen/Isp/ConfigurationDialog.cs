@@ -415,8 +415,9 @@ namespace Mivifen.Isp
                 {
                     if (ProjectHandler.GetProjType(proj.Project) == ProjectHandler.ProjType.FS)
                         throw new ApplicationException(Resources.Message_ErrorFSNotSup);
-                    // The startup project goes to index 0, ahead of its dependencies. When no
-                    // project is both checked and startup, nothing is inserted.
+                    // The startup project moves to index 0, ahead of its dependencies. When no
+                    // project is both checked and startup, nothing is moved.
+                    projects.Remove(proj.Project);
                     projects.Insert(0, proj.Project);
                     break;
                 }
