@@ -23,6 +23,27 @@ namespace Mivifen.Isp {
         }
 
         /// <summary>
+        /// Builds the project in the solution configuration and returns when the IDE reports it done.
+        /// The lock is taken before the build starts, so the handler's pulse can't come before the wait.
+        /// </summary>
+        public void Build() {
+            BuildEvents buildEvents = _dte.Events.BuildEvents;
+            buildEvents.OnBuildProjConfigDone += BuildEvents_OnBuildProjConfigDone;
+            try {
+                lock (_buildDone) {
+                    _dte.Solution.SolutionBuild.BuildProject(_solConfig, _projUniqueName, false);
+                    Monitor.Wait(_buildDone);
+                }
+            }
+            finally {
+                buildEvents.OnBuildProjConfigDone -= BuildEvents_OnBuildProjConfigDone;
+            }
+            if (_buildFailed != null) {
+                throw _buildFailed;
+            }
+        }
+
+        /// <summary>
         /// The failure is recorded before the pulse, so a thread woken on _buildDone already sees
         /// _buildFailed.
         /// </summary>
