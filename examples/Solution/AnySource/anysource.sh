@@ -1,7 +1,8 @@
 #!/bin/sh
 # The MPI program anysource.c in the form the verifier stand-in reads: rank ISP_RANK of
 # ISP_NPROCS prints its MPI calls as "MPI <call> <peer> <line> <file>".
-src="$(cd "$(dirname "$0")" && pwd)/anysource.c"
+# The verifier runs it in the project's folder, where anysource.c is.
+src="$(pwd)/anysource.c"
 rank=$ISP_RANK
 echo "MPI MPI_Init - 6 $src"
 if [ "$rank" -eq 0 ]; then

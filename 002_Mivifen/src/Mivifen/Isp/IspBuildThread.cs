@@ -31,7 +31,7 @@ namespace Mivifen.Isp {
             buildEvents.OnBuildProjConfigDone += BuildEvents_OnBuildProjConfigDone;
             try {
                 lock (_buildDone) {
-                    _dte.Solution.SolutionBuild.BuildProject(_solConfig, _projUniqueName, false);
+                    ((SolutionBuild2)_dte.Solution.SolutionBuild).BuildProject(_solConfig, _projUniqueName, false);
                     Monitor.Wait(_buildDone);
                 }
             }

@@ -43,7 +43,7 @@ namespace Mivifen.Isp
 
         public string ExitCodeString
         {
-            get { return Resources.ResourceManager.GetString("IspExitCode_" + ExitCode, Resources.Culture) ?? Resources.IspEditCode_Unknown; }
+            get { return Resources.ResourceManager.GetString("IspExitCode_" + ExitCode, Resources.Culture) ?? Utils.StringFormat(Resources.IspEditCode_Unknown, ExitCode); }
         }
 
         public int NumberProcesses { get; private set; }
@@ -88,14 +88,14 @@ namespace Mivifen.Isp
                 {
                     throw new ApplicationException(Resources.Message_NoProjects);
                 }
-                // Holds only C++ and C# projects: dependencies before the projects that need them,
-                // and the startup project inserted first, so the startup project is listed twice.
+                // Holds only C++ and C# projects: the startup project first, then the others with
+                // dependencies before the projects that need them.
                 List<Project> projects = ConfigurationDialog.GetCheckedProjects(_dte.Solution);
-                if (projects.Count == 0)
+                if (!_dte.Solution.Projects.Cast<Project>().Any(HasCOrDotNetProject))
                 {
                     throw new ApplicationException(Resources.Message_NoCOrDotNetProjects);
                 }
-                if (projects.LastIndexOf(projects[0]) == 0)
+                if (projects.Count == 0 || !IsStartupProject(projects[0]))
                 {
                     throw new ApplicationException(Resources.Message_NoStartupProject);
                 }
@@ -106,12 +106,12 @@ namespace Mivifen.Isp
                 }
                 LogFile = Path.Combine(tempPath, Utils.StringFormat("isp_{0}.log", Process.GetCurrentProcess().Id));
 
-                ProjectsList = projects.Distinct().Select(project => new ProjectHandler(project)).ToList();
+                ProjectsList = projects.Select(project => new ProjectHandler(project)).ToList();
                 try
                 {
-                    foreach (Project project in projects.Skip(1))
+                    foreach (ProjectHandler handler in ProjectsList.Skip(1).Concat(ProjectsList.Take(1)))
                     {
-                        Build(ProjectsList.First(handler => handler.UniqueName == project.UniqueName));
+                        Build(handler);
                     }
                 }
                 finally
@@ -136,6 +136,27 @@ namespace Mivifen.Isp
         }
 
         /// <summary>
+        /// True for a C++ or C# project, or a solution folder holding one.
+        /// </summary>
+        private static bool HasCOrDotNetProject(Project project)
+        {
+            ProjectHandler.ProjType type = ProjectHandler.GetProjType(project);
+            return type == ProjectHandler.ProjType.VC || type == ProjectHandler.ProjType.CS || (project.ProjectItems != null
+                && project.ProjectItems.Cast<ProjectItem>().Any(item => item.SubProject != null && HasCOrDotNetProject(item.SubProject)));
+        }
+
+        /// <summary>
+        /// The project to run, as the configuration dialog chose it: the one marked in its globals,
+        /// else the solution's startup project.
+        /// </summary>
+        private bool IsStartupProject(Project project)
+        {
+            object[] startupProjects = _dte.Solution.SolutionBuild.StartupProjects as object[];
+            return (project.Globals.get_VariableExists("ISP_Startup") && project.Globals.get_VariableValue("ISP_Startup") as string == "true")
+                || (startupProjects != null && startupProjects.Length > 0 && startupProjects[0] as string == project.UniqueName);
+        }
+
+        /// <summary>
         /// Gives the project the verifier's header folder, library folder, library and runtime
         /// library (C++) or its MPI.NET (C#), and builds it.
         /// </summary>
@@ -146,7 +167,7 @@ namespace Mivifen.Isp
                 handler.AddCompilerIncludeDirectory(_options.IspHeaderPath);
                 if (handler.FindHeaderPath("isp.h") == null)
                 {
-                    throw new ApplicationException(Utils.StringFormat(Resources.Message_MpiHPathNotFound, _options.IspHeaderPath, handler.UniqueName));
+                    throw new ApplicationException(Utils.StringFormat(Resources.Message_MpiHPathNotFound, "isp.h"));
                 }
                 handler.AddLinkerLibraryDirectory(_options.IspLibraryPath);
                 handler.AddLinkerDependency(_options.IspDLLPath);
@@ -221,7 +242,7 @@ namespace Mivifen.Isp
                 process.Start();
                 try
                 {
-                    SetStatusBar(Resources.IspStatus_StatusBar_Running);
+                    SetStatusBar(Resources.IspStatus_StatusBar_Running, NumberInterleavings);
                     string line;
                     while ((line = process.StandardOutput.ReadLine()) != null)
                     {
@@ -229,7 +250,7 @@ namespace Mivifen.Isp
                         if (line.StartsWith("INTERLEAVING ") && Utils.TryParseInt(line.Substring("INTERLEAVING ".Length), out interleaving))
                         {
                             NumberInterleavings = interleaving;
-                            SetStatusBar(Resources.IspStatus_StatusBar_Running);
+                            SetStatusBar(Resources.IspStatus_StatusBar_Running, NumberInterleavings);
                         }
                     }
                     process.WaitForExit();
@@ -246,21 +267,18 @@ namespace Mivifen.Isp
             }
             switch (ExitCode)
             {
-                case 0: SetStatusBar(Resources.IspStatus_StatusBar_NoDeadlocks); break;
-                case 1: SetStatusBar(Resources.IspStatus_StatusBar_Deadlock); break;
-                case 3: SetStatusBar(Resources.IspStatus_StatusBar_AssertionViolation); break;
-                case 4: SetStatusBar(Resources.IspStatus_StatusBar_Abort); break;
-                case 5: SetStatusBar(Resources.IspStatus_StatusBar_InvalidRank); break;
-                default: SetStatusBar(Resources.IspStatus_StatusBar_Error); break;
+                case 0: SetStatusBar(Resources.IspStatus_StatusBar_NoDeadlocks, NumberInterleavings, ElapsedTime); break;
+                case 1: SetStatusBar(Resources.IspStatus_StatusBar_Deadlock, NumberInterleavings, ElapsedTime); break;
+                case 3: SetStatusBar(Resources.IspStatus_StatusBar_AssertionViolation, NumberInterleavings, ElapsedTime); break;
+                case 4: SetStatusBar(Resources.IspStatus_StatusBar_Abort, NumberInterleavings, ElapsedTime); break;
+                case 5: SetStatusBar(Resources.IspStatus_StatusBar_InvalidRank, NumberInterleavings, ElapsedTime); break;
+                default: SetStatusBar(Resources.IspStatus_StatusBar_Error, ExitCode, ExitCodeString); break;
             }
         }
 
-        /// <summary>
-        /// Every status bar string gets {0} interleavings, {1} elapsed time, {2} exit code, {3} its text.
-        /// </summary>
-        private void SetStatusBar(string format)
+        private void SetStatusBar(string format, params object[] args)
         {
-            _dte.StatusBar.Text = Utils.StringFormat(format, NumberInterleavings, ElapsedTime, ExitCode, ExitCodeString);
+            _dte.StatusBar.Text = Utils.StringFormat(format, args);
         }
     }
 }
