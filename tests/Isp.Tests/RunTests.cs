@@ -121,6 +121,33 @@ namespace Isp.Tests
         }
 
         [Fact]
+        public void CSharpProjectIsBuiltWithTheVerifiersMpiAndGetsItsReferenceBack()
+        {
+            RunToProject("Hello");
+            string before = Settings();
+            _options.IspMPIdotNETLibraryPath = Path.Combine(_folder, "MPI.dll");
+            File.WriteAllText(_options.IspMPIdotNETLibraryPath, "the verifier's MPI.NET");
+
+            _isp.Run(2);
+
+            Assert.Equal(0, _isp.ExitCode);
+            Assert.Equal("the verifier's MPI.NET", File.ReadAllText(Path.Combine(_folder, "Hello", "bin", "Debug", "MPI.dll")));
+            Assert.Equal(before, Settings());
+        }
+
+        [Fact]
+        public void MissingHeaderStopsTheRunAndSettingsComeBack()
+        {
+            _options.IspHeaderPath = _folder;
+            string before = Settings();
+
+            ApplicationException error = Assert.Throws<ApplicationException>(() => _isp.Run(2));
+
+            Assert.Equal(Utils.StringFormat(Resources.Message_MpiHPathNotFound, "isp.h"), error.Message);
+            Assert.Equal(before, Settings());
+        }
+
+        [Fact]
         public void NoStartupProjectIsRefused()
         {
             _ide.Dte.Solution.SolutionBuild.StartupProjects = null;
