@@ -903,7 +903,7 @@ namespace Mivifen.Isp
                                 _projectsDictionary.Add(proj.UniqueName, proj);
                                 _projectsList.Add(proj);
                                 break;
-                            case ProjectHandler.ProjType.Other:
+                            case ProjectHandler.ProjType.UNKN:
                                 // Do nothing
                                 break;
                         }

@@ -26,6 +26,8 @@ namespace Mivifen.Isp {
 	[ProvideOptionPage(typeof(ToolsOptions), "ISP", "General", 2, 3, true)]
 	[Guid("39db8d5d-3ca4-437f-bfaf-a7a7ac3384f2")]
 	public sealed class IspPackage : Package {
+		/// <summary>The command set of ispPlugin.vsct's guidIspCmdSet.</summary>
+		public static readonly Guid CommandSetGuid = new Guid("981b89f9-70fd-4870-80ec-6b09248688e3");
 		private SolutionEvents _solutionEvents;
 		private OleMenuCommand _toolbarButton_RunIsp;
 		private MenuCommand _toolbarButton_Configuration;
@@ -52,6 +54,38 @@ namespace Mivifen.Isp {
 			_numberProcessesChoices = new string[39];
 			for(int i = 0; i < _numberProcessesChoices.Length; i++)
 				_numberProcessesChoices[i] = (i + 2).ToString();
+		}
+
+		/// <summary>
+		/// Registers the toolbar's commands (ispPlugin.vsct) and follows the solution's opening and closing.
+		/// </summary>
+		protected override void Initialize() {
+			base.Initialize();
+			_dte = GetService(typeof(SDTE)) as DTE2;
+			_isp = new IspChecker(_dte, GetDialogPage(typeof(ToolsOptions)) as ToolsOptions);
+
+			OleMenuCommandService commands = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
+			_toolbarButton_RunIsp = new OleMenuCommand(RunISP_Click, new CommandID(CommandSetGuid, (int)PkgCmdIDList.cmdidRunISP));
+			_toolbarButton_Configuration = new OleMenuCommand(Configuration_Click, new CommandID(CommandSetGuid, (int)PkgCmdIDList.cmdidConfiguration));
+			_toolbarButton_SourceAnalyzer = new OleMenuCommand(SourceAnalyzer_Click, new CommandID(CommandSetGuid, (int)PkgCmdIDList.cmdidSourceAnalyzer));
+			_toolbarButton_JavaGui = new OleMenuCommand(JavaGUI_Click, new CommandID(CommandSetGuid, (int)PkgCmdIDList.cmdidJavaGUI));
+			_toolbarButton_Status = new OleMenuCommand(IspStatusDisplay_Click, new CommandID(CommandSetGuid, (int)PkgCmdIDList.cmdidStatusDisplay));
+			commands.AddCommand(_toolbarButton_RunIsp);
+			commands.AddCommand(new OleMenuCommand(NumberProcesses_Changed, new CommandID(CommandSetGuid, (int)PkgCmdIDList.cmdidNumberProcesses)));
+			commands.AddCommand(new OleMenuCommand(NumberProcesses_List, new CommandID(CommandSetGuid, (int)PkgCmdIDList.cmdidNumberProcessesGetList)));
+			commands.AddCommand(_toolbarButton_Configuration);
+			commands.AddCommand(_toolbarButton_SourceAnalyzer);
+			commands.AddCommand(_toolbarButton_JavaGui);
+			commands.AddCommand(_toolbarButton_Status);
+
+			AppDomain.CurrentDomain.UnhandledException += UnhandledException;
+			_solutionEvents = _dte.Events.SolutionEvents;
+			_solutionEvents.Opened += SolutionOpened;
+			_solutionEvents.AfterClosing += SolutionClosed;
+			if(_dte.Solution.IsOpen)
+				SolutionOpened();
+			else
+				SetButtons(ButtonState.NoProjectOpened);
 		}
 
 		private void UnhandledException(object sender, UnhandledExceptionEventArgs e) {
