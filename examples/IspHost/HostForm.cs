@@ -78,11 +78,13 @@ namespace IspHost
             {
                 ToolStripComboBox combo = new ToolStripComboBox { Width = 60 };
                 // The list comes from the list command, the current value from the combo command.
-                combo.DropDown += (sender, e) =>
+                Action fillList = () =>
                 {
                     combo.Items.Clear();
                     combo.Items.AddRange((object[])_ide.Invoke((uint)entry.ListId, null, true));
                 };
+                fillList();
+                combo.DropDown += (sender, e) => fillList();
                 combo.ComboBox.SelectionChangeCommitted += (sender, e) => _ide.Invoke((uint)entry.Id, combo.SelectedItem as string);
                 combo.KeyDown += (sender, e) =>
                 {
