@@ -87,6 +87,7 @@ namespace Microsoft.VisualStudio.Shell
     /// </summary>
     public partial class DialogPage : Component
     {
+        [Browsable(false)]
         public virtual object AutomationObject { get { return this; } }
 
         private string SettingsFile
