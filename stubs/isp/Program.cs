@@ -63,7 +63,7 @@ namespace Isp
                         break;
                 }
             }
-            if (i >= args.Length || options.NumberProcesses < 1 || options.LogFile == null)
+            if (i >= args.Length || options.NumberProcesses < 1 || (options.LogFile == null && options.Replay == 0))
                 return null;
             options.Program = args[i];
             options.ProgramArguments.AddRange(args.Skip(i + 1));
@@ -75,6 +75,8 @@ namespace Isp
     {
         public static int Main(string[] args)
         {
+            if (args.Length == 3 && args[0] == "--rank-client")
+                return Replay.RankClient(args);
             Options options = Options.Parse(args);
             if (options == null)
             {
@@ -85,6 +87,8 @@ namespace Isp
             List<Interleaving> interleavings;
             try
             {
+                if (options.Replay > 0)
+                    return Replay.Run(options);
                 interleavings = Compute(options, out asserted);
             }
             catch (Exception ex) when (ex is Win32Exception || ex is FileNotFoundException || ex is InvalidDataException)
