@@ -209,7 +209,7 @@ namespace VisualStudio.Projects
         }
     }
 
-    public class VCProjectObject : Settings
+    public partial class VCProjectObject : Settings
     {
         private readonly Project _project;
         private readonly VCCollection _configurations = new VCCollection();

@@ -59,8 +59,7 @@ namespace EnvDTE
                     IDebugStart start = project == null ? null : project.Object as IDebugStart;
                     if (start == null)
                         throw new InvalidOperationException("There is no startup project to debug.");
-                    _run = System.Diagnostics.Process.Start(start.GetDebugStartInfo(project.ConfigurationManager.ActiveConfiguration.ConfigurationName
-                        + "|" + project.ConfigurationManager.ActiveConfiguration.PlatformName));
+                    _run = System.Diagnostics.Process.Start(start.GetDebugStartInfo());
                     CurrentMode = dbgDebugMode.dbgRunMode;
                     new System.Threading.Thread(Watch) { IsBackground = true }.Start();
                 }
@@ -188,6 +187,6 @@ namespace Microsoft.VisualStudio.Shell.StandIn
     /// <summary>Host's side: a project object (Project.Object) that tells how its debug run starts.</summary>
     public interface IDebugStart
     {
-        System.Diagnostics.ProcessStartInfo GetDebugStartInfo(string configurationName);
+        System.Diagnostics.ProcessStartInfo GetDebugStartInfo();
     }
 }
