@@ -55,7 +55,7 @@ namespace EnvDTE
                 {
                     Solution solution = Ide.Current.Dte.Solution;
                     object[] startup = solution.SolutionBuild.StartupProjects as object[];
-                    Project project = startup == null || startup.Length == 0 ? null : solution.Item(startup[0]);
+                    Project project = startup == null || startup.Length == 0 ? null : solution.FindProject((string)startup[0]);
                     IDebugStart start = project == null ? null : project.Object as IDebugStart;
                     if (start == null)
                         throw new InvalidOperationException("There is no startup project to debug.");
