@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using EnvDTE;
+using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.StandIn;
 using Mivifen.Isp;
 using VisualStudio.Projects;
@@ -73,6 +74,28 @@ namespace Isp.Tests
             File.WriteAllText(script, "#!/bin/sh\n" + text + "\n");
             Process.Start("chmod", "+x " + script).WaitForExit();
             return script;
+        }
+
+        [Fact]
+        public void RunIspFromTheToolbarReportsNoDeadlocks()
+        {
+            Ide.SettingsFolder = _folder;
+            IspPackage package = _ide.SitePackage(new IspPackage());
+            ToolsOptions options = (ToolsOptions)package.GetOptionPage(typeof(ToolsOptions));
+            options.ShowIspCompileDialog = false;
+            options.IspExecutablePath = _options.IspExecutablePath;
+            options.IspHeaderPath = _options.IspHeaderPath;
+            string message = null;
+            Utils.ShowMessage = (text, caption, buttons, icon) => { message = text; return System.Windows.Forms.DialogResult.OK; };
+            OleMenuCommand runIsp = (OleMenuCommand)_ide.FindCommand(PkgCmdIDList.cmdidRunISP);
+
+            _ide.Invoke(PkgCmdIDList.cmdidRunISP);
+            Stopwatch waited = Stopwatch.StartNew();
+            while (runIsp.Text != "Run ISP" && waited.Elapsed.TotalSeconds < 60)
+                System.Threading.Thread.Sleep(50);
+            _ide.Invoke(PkgCmdIDList.cmdidStatusDisplay);
+
+            Assert.StartsWith(Utils.StringFormat(Resources.IspStatus_NoDeadlocks, 2), message);
         }
 
         [Fact]
@@ -186,7 +209,8 @@ namespace Isp.Tests
             Assert.False(_isp.IsRunning);
             Assert.False(_isp.HasRun);
             Assert.Equal(Resources.IspStatus_StatusBar_Aborted, _ide.Dte.StatusBar.Text);
-            Assert.False(Directory.Exists("/proc/" + File.ReadAllText(pidFile).Trim()));
+            string stat = "/proc/" + File.ReadAllText(pidFile).Trim() + "/stat";
+            Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Split(' ')[2] == "Z");
         }
     }
 }
