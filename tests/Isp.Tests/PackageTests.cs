@@ -178,7 +178,7 @@ namespace Isp.Tests
             Assert.Equal("true", Solution.FindProject("Ring/Ring.vcxproj").Globals.get_VariableValue("ISP_Startup"));
             Assert.Equal("true", Solution.FindProject("Hello/Hello.csproj").Globals.get_VariableValue("ISP_Compile"));
             Assert.False(Solution.FindProject("Common/Common.vcxproj").Globals.get_VariableExists("ISP_Compile"));
-            Assert.Equal(new[] { "Ring", "Common", "Hello", "Ring" }, Names(ConfigurationDialog.GetCheckedProjects(Solution)));
+            Assert.Equal(new[] { "Ring", "Common", "Hello" }, Names(ConfigurationDialog.GetCheckedProjects(Solution)));
         }
 
         [Fact]
@@ -188,7 +188,7 @@ namespace Isp.Tests
             // Saved flags make Hello the startup project and check Ring, which depends on Common.
             Solution.FindProject("Hello/Hello.csproj").Globals.set_VariableValue("ISP_Startup", "true");
             Solution.FindProject("Ring/Ring.vcxproj").Globals.set_VariableValue("ISP_Compile", "true");
-            Assert.Equal(new[] { "Hello", "Common", "Hello", "Ring" }, Names(ConfigurationDialog.GetCheckedProjects(Solution)));
+            Assert.Equal(new[] { "Hello", "Common", "Ring" }, Names(ConfigurationDialog.GetCheckedProjects(Solution)));
         }
 
         [Fact]
@@ -198,7 +198,7 @@ namespace Isp.Tests
             Globals scripts = Solution.FindProject("Tools/Scripts.fsproj").Globals;
             scripts.set_VariableValue("ISP_Startup", "true");
             scripts.set_VariableValue("ISP_Compile", "true");
-            Assert.Equal(new[] { "Ring", "Common", "Ring" }, Names(ConfigurationDialog.GetCheckedProjects(Solution)));
+            Assert.Equal(new[] { "Ring", "Common" }, Names(ConfigurationDialog.GetCheckedProjects(Solution)));
         }
     }
 }
