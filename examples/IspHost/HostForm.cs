@@ -157,8 +157,10 @@ namespace IspHost
                 foreach (ProvideOptionPageAttribute attribute in _package.GetType().GetCustomAttributes(typeof(ProvideOptionPageAttribute), true))
                     pages.Items.Add(new OptionPageEntry(attribute.CategoryName + " > " + attribute.PageName, _package.GetOptionPage(attribute.PageType)));
                 pages.SelectedIndexChanged += (sender, e) => grid.SelectedObject = ((OptionPageEntry)pages.SelectedItem).Page.AutomationObject;
-                dialog.Controls.AddRange(new Control[] { grid, pages, ok });
+                Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
+                dialog.Controls.AddRange(new Control[] { grid, pages, ok, cancel });
                 dialog.AcceptButton = ok;
+                dialog.CancelButton = cancel;
                 pages.SelectedIndex = 0;
                 bool saved = dialog.ShowDialog(this) == DialogResult.OK;
                 foreach (OptionPageEntry entry in pages.Items)
