@@ -11,6 +11,9 @@ using Mivifen.Isp;
 using VisualStudio.Projects;
 using Xunit;
 
+// The tests share the stand-in IDE (Ide.Current) and Utils.ShowMessage, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Isp.Tests
 {
     /// <summary>
@@ -170,9 +173,9 @@ namespace Isp.Tests
             _ide.Invoke(PkgCmdIDList.cmdidConfiguration);
 
             Assert.Empty(_messages);
-            Assert.Equal(new[] { "Ring", "Common", "Hello" }, listed);  // Scripts (F#) is not listed
-            Assert.Equal(new[] { CheckState.Checked, CheckState.Checked, CheckState.Unchecked }, before);
-            Assert.Equal(new[] { CheckState.Checked, CheckState.Checked, CheckState.Checked }, after);
+            Assert.Equal(new[] { "Ring", "Common", "Hello", "AnySource" }, listed);  // Scripts (F#) is not listed
+            Assert.Equal(new[] { CheckState.Checked, CheckState.Checked, CheckState.Unchecked, CheckState.Unchecked }, before);
+            Assert.Equal(new[] { CheckState.Checked, CheckState.Checked, CheckState.Checked, CheckState.Unchecked }, after);
             Assert.Equal("4", CurrentCount);
             Assert.Equal(4, Solution.Globals.get_VariableValue("IspNumberProcesses"));
             Assert.Equal("true", Solution.FindProject("Ring/Ring.vcxproj").Globals.get_VariableValue("ISP_Startup"));

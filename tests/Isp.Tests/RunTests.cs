@@ -72,7 +72,7 @@ namespace Isp.Tests
         {
             string script = Path.Combine(_folder, "verifier.sh");
             File.WriteAllText(script, "#!/bin/sh\n" + text + "\n");
-            Process.Start("chmod", "+x " + script).WaitForExit();
+            System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
             return script;
         }
 
