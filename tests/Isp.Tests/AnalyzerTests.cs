@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Mivifen.Isp;
 using Xunit;
 
@@ -41,22 +43,44 @@ DEADLOCK 2
         }
 
         [Fact]
-        public void ParserReadsProcessesInterleavingsCallsAndDeadlocks()
+        public void ParserReadsTheLogTheVerifierWroteOnTheAnySourceProgram()
         {
-            IspLogParser log = ParseLog(Log);
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "examples/Solution/AnySource")))
+                folder = Path.GetDirectoryName(folder);
+            folder = Path.Combine(folder, "examples/Solution/AnySource");
+            ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "isp.exe"),
+                "--np 3 --log \"" + _logFile + "\" sh anysource.sh") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
+            using (System.Diagnostics.Process isp = System.Diagnostics.Process.Start(start))
+            {
+                isp.StandardOutput.ReadToEnd();
+                isp.WaitForExit();
+                Assert.Equal(1, isp.ExitCode);
+            }
 
-            Assert.Equal(2, log.NumberProcesses);
-            Assert.Equal(2, log.Interleavings.Count);
-            Assert.Equal(6, log.Interleavings[0].Count);
-            Assert.Equal(4, log.Interleavings[1].Count);
+            IspLogParser log = new IspLogParser(_logFile);
+
+            Assert.Equal(3, log.NumberProcesses);
+            Assert.Equal(new[] { 10, 10 }, log.Interleavings.Select(i => i.Count));
+            Assert.Equal(new[] { 1 }, log.DeadlockedInterleavings);
             Assert.All(log.Interleavings[1], call => Assert.Equal(2, call.Interleaving));
-            Assert.Equal(new[] { 2 }, log.DeadlockedInterleavings);
+            // Grouped by rank in program order; rank 0's receive from any source took rank 1's
+            // send in interleaving 1 and rank 2's in interleaving 2.
+            Assert.Equal(new[] { "0:0", "0:1", "0:2", "0:3", "1:0", "1:1", "1:2", "2:0", "2:1", "2:2" }, log.Interleavings[0].Select(e => e.Rank + ":" + e.Index));
+            Envelope receive = log.Interleavings[1][1];
+            Assert.Equal(new object[] { 5, "MPI_Recv", "*", 2, 1, 10, Path.Combine(folder, "anysource.c") },
+                new object[] { receive.IssueIndex, receive.FunctionName, receive.Peer, receive.MatchRank, receive.MatchIndex, receive.Line, receive.FilePath });
+            Assert.Equal(1, log.Interleavings[0][1].MatchRank);
+            Assert.Equal(new[] { -1, -1, -1 }, new[] { log.Interleavings[0][2].IssueIndex, log.Interleavings[0][2].MatchRank, log.Interleavings[0][2].MatchIndex });
+            Assert.Equal("MPI_Recv from * (anysource.c:10)", receive.ToString());
+        }
 
-            Envelope receive = log.Interleavings[0][2];
-            Assert.Equal(new object[] { 0, 2, 3, "MPI_Recv", "*", 1, 2, 13, "/src/ring.c" },
-                new object[] { receive.Rank, receive.Index, receive.IssueIndex, receive.FunctionName, receive.Peer, receive.MatchRank, receive.MatchIndex, receive.Line, receive.FilePath });
-            Assert.Equal("/src/my ring.c", log.Interleavings[1][3].FilePath);
-            Assert.Equal("MPI_Send to 1 (ring.c:12)", log.Interleavings[0][1].ToString());
+        [Fact]
+        public void ParserKeepsSpacesInTheFileName()
+        {
+            Envelope send = ParseLog(Log).Interleavings[1][3];
+            Assert.Equal("/src/my ring.c", send.FilePath);
+            Assert.Equal("MPI_Recv from 0 (my ring.c:17)", send.ToString());
         }
 
         [Fact]
