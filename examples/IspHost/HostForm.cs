@@ -56,7 +56,10 @@ namespace IspHost
             file.DropDownItems.Add("&Reopen Solution", null, (sender, e) => OpenSolution(_solutionFile));
             ToolStripMenuItem tools = new ToolStripMenuItem("&Tools");
             tools.DropDownItems.Add("&Options...", null, (sender, e) => ShowOptions());
-            menu.Items.AddRange(new ToolStripItem[] { file, tools });
+            ToolStripMenuItem debug = new ToolStripMenuItem("&Debug");
+            debug.DropDownItems.Add("&Continue", null, (sender, e) => _ide.Dte.Debugger.Go(false));
+            debug.DropDownItems.Add("Stop &Debugging", null, (sender, e) => _ide.Dte.Debugger.Stop(false));
+            menu.Items.AddRange(new ToolStripItem[] { file, tools, debug });
 
             StatusStrip statusBar = new StatusStrip();
             statusBar.Items.Add(_statusText);
@@ -137,7 +140,7 @@ namespace IspHost
 
         private void ShowToolWindow(ToolWindowPane pane)
         {
-            Control content = pane.Content as Control;
+            Control content = (pane.Content ?? pane.Window) as Control;
             if (content == null || content.Parent != null)
                 return;
             TabPage page = new TabPage(pane.Caption);
