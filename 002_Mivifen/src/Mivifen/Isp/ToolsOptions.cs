@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.VisualStudio.Shell;
 using Mivifen.Isp.Attributes;
 
@@ -10,6 +11,7 @@ namespace Mivifen.Isp
     /// paths default to the folder of the add-on's own assembly, where the setup puts the
     /// verifier's files.
     /// </summary>
+    [Guid("af71aa1b-f9e2-4daa-9a0f-666224e8a58e")]
     public class ToolsOptions : DialogPage
     {
         private static readonly string InstallFolder = Path.GetDirectoryName(typeof(ToolsOptions).Assembly.Location);
