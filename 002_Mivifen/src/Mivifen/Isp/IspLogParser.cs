@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 
 namespace Mivifen.Isp
@@ -53,7 +52,7 @@ namespace Mivifen.Isp
             string[] lines = File.ReadAllLines(logFile);
 
             int numberProcesses;
-            if (lines.Length == 0 || !int.TryParse(lines[0].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out numberProcesses))
+            if (lines.Length == 0 || !Utils.TryParseInt(lines[0].Trim(), out numberProcesses))
                 throw new FormatException(Utils.StringFormat(Resources.IspParser_CouldNotFindProcessCount, logFile));
             NumberProcesses = numberProcesses;
 
@@ -68,7 +67,7 @@ namespace Mivifen.Isp
                 if (line.StartsWith("DEADLOCK", StringComparison.Ordinal))
                 {
                     int deadlocked;
-                    if (!int.TryParse(line.Substring("DEADLOCK".Length).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out deadlocked))
+                    if (!Utils.TryParseInt(line.Substring("DEADLOCK".Length).Trim(), out deadlocked))
                         throw new FormatException(Utils.StringFormat(Resources.IspParser_InvalidParse, line));
                     DeadlockedInterleavings.Add(deadlocked);
                     continue;
