@@ -181,6 +181,8 @@ namespace Isp.Tests
             Assert.Equal("true", Solution.FindProject("Ring/Ring.vcxproj").Globals.get_VariableValue("ISP_Startup"));
             Assert.Equal("true", Solution.FindProject("Hello/Hello.csproj").Globals.get_VariableValue("ISP_Compile"));
             Assert.False(Solution.FindProject("Common/Common.vcxproj").Globals.get_VariableExists("ISP_Compile"));
+            Solution.Close(true);  // the choice lasts in the solution file
+            Solution.Open(_solutionFile);
             Assert.Equal(new[] { "Ring", "Common", "Hello" }, Names(ConfigurationDialog.GetCheckedProjects(Solution)));
         }
 

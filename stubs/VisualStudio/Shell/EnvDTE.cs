@@ -377,7 +377,12 @@ namespace EnvDTE
             if (!IsOpen)
                 return;
             if (SaveFirst)
+            {
+                // As in VS, the projects are saved too (their persisting globals, e.g. ISP_Compile).
+                foreach (Project project in AllProjects.Where(p => p.SaveAction != null))
+                    project.Save();
                 SaveAs(FullName);
+            }
             Projects.List.Clear();
             Globals.Clear();
             SolutionBuild.StartupProjects = null;
