@@ -209,8 +209,14 @@ namespace Isp.Tests
             Assert.False(_isp.IsRunning);
             Assert.False(_isp.HasRun);
             Assert.Equal(Resources.IspStatus_StatusBar_Aborted, _ide.Dte.StatusBar.Text);
-            string stat = "/proc/" + File.ReadAllText(pidFile).Trim() + "/stat";
-            Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Split(' ')[2] == "Z");
+            // Killed: gone, or a zombie (it may take a moment for the signal to land).
+            string stat = "/proc/" + File.ReadAllText(pidFile).Trim() + "/stat", state = "";
+            for (int i = 0; i < 100 && state != null && state != "Z"; i++, System.Threading.Thread.Sleep(50))
+            {
+                try { state = File.ReadAllText(stat).Split(' ')[2]; }
+                catch (IOException) { state = null; }
+            }
+            Assert.True(state == null || state == "Z");
         }
     }
 }
