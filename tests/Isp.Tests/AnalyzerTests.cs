@@ -45,10 +45,7 @@ DEADLOCK 2
         [Fact]
         public void ParserReadsTheLogTheVerifierWroteOnTheAnySourceProgram()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "examples/Solution/AnySource")))
-                folder = Path.GetDirectoryName(folder);
-            folder = Path.Combine(folder, "examples/Solution/AnySource");
+            string folder = Path.Combine(ExampleSolution.Root, "examples/Solution/AnySource");
             ProcessStartInfo start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "isp.exe"),
                 "--np 3 --log \"" + _logFile + "\" sh anysource.sh") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
             using (System.Diagnostics.Process isp = System.Diagnostics.Process.Start(start))

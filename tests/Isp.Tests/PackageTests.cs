@@ -31,11 +31,8 @@ namespace Isp.Tests
         public PackageTests()
         {
             Directory.CreateDirectory(_folder);
-            string examples = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(examples, "examples/Solution/Example.xml")))
-                examples = Path.GetDirectoryName(examples);
             _solutionFile = Path.Combine(_folder, "Example.xml");
-            File.Copy(Path.Combine(examples, "examples/Solution/Example.xml"), _solutionFile);
+            File.Copy(Path.Combine(ExampleSolution.Root, "examples/Solution/Example.xml"), _solutionFile);
             Ide.SettingsFolder = Path.Combine(_folder, "settings");
             SolutionFile.Register();
             Utils.ShowMessage = (text, caption, buttons, icon) => { _messages.Add(text); return DialogResult.OK; };

@@ -26,23 +26,14 @@ namespace Isp.Tests
         public RunTests()
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            string root = bin;
-            while (!File.Exists(Path.Combine(root, "Mivifen.sln")))
-                root = Path.GetDirectoryName(root);
-            string example = Path.Combine(root, "examples", "Solution");
-            foreach (string file in Directory.GetFiles(example, "*", SearchOption.AllDirectories).Where(f => !f.Contains("/Debug/")))
-            {
-                string copy = Path.Combine(_folder, file.Substring(example.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
+            ExampleSolution.CopyTo(_folder);
             SolutionFile.Register();
             _ide = new Ide();
             _ide.Dte.Solution.Open(Path.Combine(_folder, "Example.xml"));
             _options = new ToolsOptions
             {
                 IspExecutablePath = Path.Combine(bin, "isp.exe"),
-                IspHeaderPath = Path.Combine(root, "stubs", "isp", "include"),
+                IspHeaderPath = Path.Combine(ExampleSolution.Root, "stubs", "isp", "include"),
             };
             _isp = new IspChecker(_ide.Dte, _options);
         }

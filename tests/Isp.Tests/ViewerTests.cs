@@ -19,7 +19,6 @@ namespace Isp.Tests
     public class ViewerTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "ViewerTests_" + Guid.NewGuid().ToString("N"));
-        private readonly string _root;
         private readonly List<string> _messages = new List<string>();
         private readonly Ide _ide = new Ide();
         private readonly ToolsOptions _options;
@@ -28,23 +27,14 @@ namespace Isp.Tests
         public ViewerTests()
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            _root = bin;
-            while (!File.Exists(Path.Combine(_root, "Mivifen.sln")))
-                _root = Path.GetDirectoryName(_root);
-            string example = Path.Combine(_root, "examples", "Solution");
-            foreach (string file in Directory.GetFiles(example, "*", SearchOption.AllDirectories).Where(f => !f.Contains("/Debug/")))
-            {
-                string copy = Path.Combine(_folder, file.Substring(example.Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
+            ExampleSolution.CopyTo(_folder);
             SolutionFile.Register();
             Ide.SettingsFolder = _folder;
             _options = (ToolsOptions)_ide.SitePackage(new IspPackage()).GetOptionPage(typeof(ToolsOptions));
             _options.ShowIspCompileDialog = false;
             _options.IspExecutablePath = Path.Combine(bin, "isp.exe");
-            _options.IspHeaderPath = Path.Combine(_root, "stubs", "isp", "include");
-            _options.IspUiPath = Path.Combine(_root, "stubs", "ispui", "bin", "Debug", "net48", "ispui.jar");
+            _options.IspHeaderPath = Path.Combine(ExampleSolution.Root, "stubs", "isp", "include");
+            _options.IspUiPath = Path.Combine(ExampleSolution.Root, "stubs", "ispui", "bin", "Debug", "net48", "ispui.jar");
             Utils.ShowMessage = (text, caption, buttons, icon) => { _messages.Add(text); return DialogResult.OK; };
             _ide.Dte.Solution.Open(Path.Combine(_folder, "Example.xml"));
 
