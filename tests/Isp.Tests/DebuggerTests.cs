@@ -50,11 +50,13 @@ namespace Isp.Tests
             _ide.Dte.Solution.Open(Path.Combine(_folder, "test.sln"));
             ProjectHandler project = new ProjectHandler(_ide.Dte.Solution.Projects.Item(1));
             Settings settings = ((VCProjectObject)SolutionFile.ObjectOf(_ide.Dte.Solution.Projects.Item(1))).Configuration.Debug;
+            Settings compiler = ((VCProjectObject)SolutionFile.ObjectOf(_ide.Dte.Solution.Projects.Item(1))).Configuration.Compiler;
+            string includes = compiler.Get("AdditionalIncludeDirectories");
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            ToolsOptions options = new ToolsOptions { IspExecutablePath = verifier, IspPort = port };
+            ToolsOptions options = new ToolsOptions { IspExecutablePath = verifier, IspPort = port, IspHeaderPath = Path.Combine(ExampleSolution.Root, "stubs", "isp", "include") };
             DebuggerToolWindow window = new DebuggerToolWindow();
 
             Mivifen.Isp.Debugger debugger = new Mivifen.Isp.Debugger(1, 3, 3, new List<ProjectHandler> { project }, _ide.Dte, options, window);
@@ -88,6 +90,7 @@ namespace Isp.Tests
             Assert.Equal("mpiexec", settings.Get("MPIRunCommand"));
             Assert.Equal("", settings.Get("MPIRunArguments"));
             Assert.Equal(1, _ide.Dte.Solution.Projects.Item(1).ProjectItems.Count);
+            Assert.Equal(includes, compiler.Get("AdditionalIncludeDirectories"));
         }
 
         /// <summary>A rank: reports itself (with a process id that no process has), then each call, recording the answers.</summary>

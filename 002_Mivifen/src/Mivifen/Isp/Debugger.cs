@@ -117,10 +117,6 @@ namespace Mivifen.Isp
                     _server.CloseConnections();
                 }
                 _project.RestoreProjectFiles();
-                _project.RestoreCompilerIncludeDirectories();
-                _project.RestoreLinkerLibraryDirectories();
-                _project.RestoreLinkerDependencies();
-                _project.RestoreRuntimeLibrary();
                 settings.DebuggerFlavor = (eDebuggerTypes)backup[0];
                 settings.MPIRunCommand = (string)backup[1];
                 settings.MPIRunArguments = (string)backup[2];
@@ -131,7 +127,7 @@ namespace Mivifen.Isp
                 settings.MPIAcceptMode = (enumMPIAcceptModes)backup[7];
                 settings.MPIAcceptFilter = (string)backup[8];
                 settings.DebuggerType = (TypeOfDebugger)backup[9];
-                _project.Save();
+                IspChecker.Restore(_project);
             }
         }
 
@@ -142,11 +138,7 @@ namespace Mivifen.Isp
         private void Prepare(VCDebugSettings settings)
         {
             _project.AddFileToProject(_options.IspDebugCodePath);
-            _project.AddCompilerIncludeDirectory(_options.IspHeaderPath);
-            _project.AddLinkerLibraryDirectory(_options.IspLibraryPath);
-            _project.AddLinkerDependency(_options.IspDLLPath);
-            _project.ChangeRuntimeLibrary(runtimeLibraryOption.rtMultiThreaded);
-            new IspBuildThread(_dte, _dte.Solution.SolutionBuild.ActiveConfiguration.Name, _project.UniqueName).Build();
+            IspChecker.Build(_dte, _options, _project);
 
             string executable = _project.GetExecutable();
             if (string.IsNullOrEmpty(executable))

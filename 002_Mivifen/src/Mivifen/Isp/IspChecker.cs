@@ -111,7 +111,7 @@ namespace Mivifen.Isp
                 {
                     foreach (ProjectHandler handler in ProjectsList.Skip(1).Concat(ProjectsList.Take(1)))
                     {
-                        Build(handler);
+                        Build(_dte, _options, handler);
                     }
                 }
                 finally
@@ -158,29 +158,32 @@ namespace Mivifen.Isp
 
         /// <summary>
         /// Gives the project the verifier's header folder, library folder, library and runtime
-        /// library (C++) or its MPI.NET (C#), and builds it.
+        /// library (C++) or its MPI.NET (C#), and builds it (for a Run ISP and a debug run).
         /// </summary>
-        private void Build(ProjectHandler handler)
+        internal static void Build(DTE2 dte, ToolsOptions options, ProjectHandler handler)
         {
             if (handler.Type == ProjectHandler.ProjType.VC)
             {
-                handler.AddCompilerIncludeDirectory(_options.IspHeaderPath);
+                handler.AddCompilerIncludeDirectory(options.IspHeaderPath);
                 if (handler.FindHeaderPath("isp.h") == null)
                 {
                     throw new ApplicationException(Utils.StringFormat(Resources.Message_MpiHPathNotFound, "isp.h"));
                 }
-                handler.AddLinkerLibraryDirectory(_options.IspLibraryPath);
-                handler.AddLinkerDependency(_options.IspDLLPath);
+                handler.AddLinkerLibraryDirectory(options.IspLibraryPath);
+                handler.AddLinkerDependency(options.IspDLLPath);
                 handler.ChangeRuntimeLibrary(runtimeLibraryOption.rtMultiThreaded);
             }
             else
             {
-                handler.ReplaceReference(new FileInfo(_options.IspMPIdotNETLibraryPath));
+                handler.ReplaceReference(new FileInfo(options.IspMPIdotNETLibraryPath));
             }
-            new IspBuildThread(_dte, _dte.Solution.SolutionBuild.ActiveConfiguration.Name, handler.UniqueName).Build();
+            new IspBuildThread(dte, dte.Solution.SolutionBuild.ActiveConfiguration.Name, handler.UniqueName).Build();
         }
 
-        private static void Restore(ProjectHandler handler)
+        /// <summary>
+        /// Puts back what Build changed and saves the project.
+        /// </summary>
+        internal static void Restore(ProjectHandler handler)
         {
             if (handler.Type == ProjectHandler.ProjType.VC)
             {
