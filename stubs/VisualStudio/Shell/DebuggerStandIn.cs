@@ -41,11 +41,6 @@ namespace EnvDTE
             }
         }
 
-        public Processes DebuggedProcesses
-        {
-            get { lock (_runLock) return new Processes(_attached.Select(pid => new Process(this, pid)).ToList()); }
-        }
-
         /// <summary>Starts the startup project's debug run (design mode) or continues it (break mode).</summary>
         public void Go(bool WaitForBreakOrEnd = true)
         {
@@ -72,18 +67,6 @@ namespace EnvDTE
             }
             while (WaitForBreakOrEnd && CurrentMode == dbgDebugMode.dbgRunMode)
                 System.Threading.Thread.Sleep(20);
-        }
-
-        public void Break(bool WaitForBreakMode = true)
-        {
-            lock (_runLock)
-            {
-                if (CurrentMode != dbgDebugMode.dbgRunMode)
-                    return;
-                foreach (int pid in _attached)
-                    kill(pid, SIGSTOP);
-                CurrentMode = dbgDebugMode.dbgBreakMode;
-            }
         }
 
         /// <summary>Ends the debug run: its command and the attached processes are killed.</summary>
@@ -119,7 +102,7 @@ namespace EnvDTE
                 {
                     if (CurrentMode == dbgDebugMode.dbgDesignMode)
                         return;
-                    _attached.RemoveAll(pid => State(pid) == '?' || State(pid) == 'Z' || State(pid) == 'X');
+                    _attached.RemoveAll(pid => "?ZX".IndexOf(State(pid)) >= 0);
                     if (_run.HasExited && _attached.Count == 0)
                     {
                         CurrentMode = dbgDebugMode.dbgDesignMode;
@@ -158,12 +141,9 @@ namespace EnvDTE
         {
             _debugger = debugger;
             ProcessID = processId;
-            try { Name = File.ReadAllText("/proc/" + processId + "/comm").Trim(); }
-            catch (Exception) { Name = ""; }
         }
 
         public int ProcessID { get; private set; }
-        public string Name { get; private set; }
 
         public void Attach() { _debugger.Attach(ProcessID); }
     }
@@ -173,10 +153,6 @@ namespace EnvDTE
         private readonly List<Process> _processes;
 
         public Processes(List<Process> processes) { _processes = processes; }
-
-        public int Count { get { return _processes.Count; } }
-
-        public Process Item(object index) { return _processes[(int)index - 1]; }
 
         public IEnumerator GetEnumerator() { return _processes.GetEnumerator(); }
     }
