@@ -57,7 +57,11 @@ namespace IspHost
             ToolStripMenuItem tools = new ToolStripMenuItem("&Tools");
             tools.DropDownItems.Add("&Options...", null, (sender, e) => ShowOptions());
             ToolStripMenuItem debug = new ToolStripMenuItem("&Debug");
-            debug.DropDownItems.Add("&Continue", null, (sender, e) => _ide.Dte.Debugger.Go(false));
+            debug.DropDownItems.Add("&Continue", null, (sender, e) =>
+            {
+                if (_ide.Dte.Debugger.CurrentMode == EnvDTE.dbgDebugMode.dbgBreakMode)
+                    _ide.Dte.Debugger.Go(false);
+            });
             debug.DropDownItems.Add("Stop &Debugging", null, (sender, e) => _ide.Dte.Debugger.Stop(false));
             menu.Items.AddRange(new ToolStripItem[] { file, tools, debug });
 

@@ -2,7 +2,9 @@
 // (--replay I --port P): one live process per rank (isp --rank-client PORT RANK, its calls on
 // stdin) reports its rank and process id to the debugger's server on the loopback, then sends
 // each of its calls of that interleaving as a log line and waits for the answer: "1" stops the
-// process itself (SIGSTOP) as a breakpoint, "0" goes on.
+// process itself (SIGSTOP) as a breakpoint, "0" goes on. Each rank runs in a session of its own:
+// left in the IDE's process group, a stopped rank would be sent SIGHUP (and ended) by the kernel
+// when that group loses its last parent outside it, e.g. when the shell that started the IDE ends.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,6 +22,9 @@ namespace Isp
 
         [DllImport("libc", SetLastError = true)]
         private static extern int kill(int pid, int signal);
+
+        [DllImport("libc")]
+        private static extern int setsid();
 
         /// <summary>
         /// Computes the interleavings, then runs the ranks' processes of the one to replay and
@@ -58,6 +63,7 @@ namespace Isp
         /// </summary>
         public static int RankClient(string[] args)
         {
+            setsid();
             string[] calls = Console.In.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             int pid = Process.GetCurrentProcess().Id;
             using (TcpClient client = new TcpClient("127.0.0.1", int.Parse(args[1])))

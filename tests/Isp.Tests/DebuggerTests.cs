@@ -19,7 +19,7 @@ namespace Isp.Tests
     /// <summary>
     /// Debugging interleaving 1 of the ring on 3 processes: the test plays the ranks (loopback
     /// clients of the Debugger's server) and the verifier (a script the stand-in IDE runs), and
-    /// clicks the tool window.
+    /// clicks the tool window. Ring is the project to run, not the solution's startup project.
     /// </summary>
     public class DebuggerTests : IDisposable
     {
@@ -43,8 +43,8 @@ namespace Isp.Tests
             string verifier = Path.Combine(_folder, "isp.sh");
             File.WriteAllText(verifier, "#!/bin/sh\nexec sleep 60\n");
             Process.Start("chmod", "+x " + verifier).WaitForExit();
-            File.WriteAllText(Path.Combine(_folder, "test.sln"), "<Solution StartupProject=\"Ring\"><Project Name=\"Ring\" Kind=\"C++\"><Item>ring.sh</Item>"
-                + "<Linker OutputFile=\"$(OutDir)ring\" /><Debug MPIRunCommand=\"mpiexec\" /></Project></Solution>");
+            File.WriteAllText(Path.Combine(_folder, "test.sln"), "<Solution StartupProject=\"Other\"><Project Name=\"Ring\" Kind=\"C++\"><Item>ring.sh</Item>"
+                + "<Linker OutputFile=\"$(OutDir)ring\" /><Debug MPIRunCommand=\"mpiexec\" /></Project><Project Name=\"Other\" Kind=\"C++\" /></Solution>");
             _ide = new Ide();
             SolutionFile.Register();
             _ide.Dte.Solution.Open(Path.Combine(_folder, "test.sln"));
@@ -91,6 +91,7 @@ namespace Isp.Tests
             Assert.Equal("", settings.Get("MPIRunArguments"));
             Assert.Equal(1, _ide.Dte.Solution.Projects.Item(1).ProjectItems.Count);
             Assert.Equal(includes, compiler.Get("AdditionalIncludeDirectories"));
+            Assert.Equal(new object[] { _ide.Dte.Solution.Projects.Item(2).UniqueName }, _ide.Dte.Solution.SolutionBuild.StartupProjects);
         }
 
         /// <summary>A rank: reports itself (with a process id that no process has), then each call, recording the answers.</summary>

@@ -14,7 +14,8 @@ namespace Mivifen.Isp
     /// interleaving; each rank reports to a DebuggerServer, and its calls are let go one at a time
     /// in the interleaving's order (the smallest issue index among the ranks' next calls goes
     /// next). A call that is to break stops its rank, so the IDE's debugger shows it; the tool
-    /// window then says where to go next. Every project setting is put back at the end.
+    /// window then says where to go next. The project is the solution's startup project for the
+    /// run; it and every project setting are put back at the end.
     /// </summary>
     public class Debugger
     {
@@ -71,6 +72,7 @@ namespace Mivifen.Isp
             object[] backup = { settings.DebuggerFlavor, settings.MPIRunCommand, settings.MPIRunArguments, settings.MPIRunWorkingDirectory,
                 settings.ApplicationCommand, settings.ApplicationArguments, settings.ShimCommand, settings.MPIAcceptMode,
                 settings.MPIAcceptFilter, settings.DebuggerType };
+            object startupProjects = _dte.Solution.SolutionBuild.StartupProjects;
             _control.NextTransitionClick += NextTransition_Click;
             _control.LockedRankChanged += LockedRank_Changed;
             _control.TransitionClicked += Transition_Clicked;
@@ -127,13 +129,15 @@ namespace Mivifen.Isp
                 settings.MPIAcceptMode = (enumMPIAcceptModes)backup[7];
                 settings.MPIAcceptFilter = (string)backup[8];
                 settings.DebuggerType = (TypeOfDebugger)backup[9];
+                _dte.Solution.SolutionBuild.StartupProjects = startupProjects;
                 IspChecker.Restore(_project);
             }
         }
 
         /// <summary>
         /// Builds the startup project with the debug code and the verifier's settings (as a Run ISP
-        /// does), then sets the cluster debugger to run the verifier's replay of the interleaving.
+        /// does), then sets the cluster debugger to run the verifier's replay of the interleaving
+        /// and makes the project the one the IDE's debugger starts.
         /// </summary>
         private void Prepare(VCDebugSettings settings)
         {
@@ -157,6 +161,7 @@ namespace Mivifen.Isp
             settings.MPIAcceptFilter = "";
             settings.DebuggerType = TypeOfDebugger.DbgNativeOnly;
             _project.Save();
+            _dte.Solution.SolutionBuild.StartupProjects = new object[] { _project.UniqueName };
         }
 
         /// <summary>
