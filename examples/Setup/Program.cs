@@ -1,4 +1,4 @@
-// The setup's part for the installers (J3, J4): what a setup's custom action does with them.
+// The setup's part for the installers (the add-on's files, the "MPI Project" wizard): what a setup's custom action does with them.
 //   Setup.exe install ASSEMBLY INSTALLPATH STATEFILE     runs Install of each [RunInstaller(true)]
 //                                                       class in ASSEMBLY, keeps the state in STATEFILE
 //   Setup.exe uninstall ASSEMBLY INSTALLPATH STATEFILE   runs Uninstall with that state, keeps what is left

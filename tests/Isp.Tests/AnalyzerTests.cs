@@ -8,7 +8,7 @@ using Xunit;
 namespace Isp.Tests
 {
     /// <summary>
-    /// The source analyzer (J10): the log parser and the stepping rules of IspStepperGui.
+    /// The source analyzer: the log parser and the stepping rules of IspStepperGui.
     /// </summary>
     public class AnalyzerTests : IDisposable
     {

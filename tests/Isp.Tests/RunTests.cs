@@ -13,7 +13,7 @@ using Xunit;
 namespace Isp.Tests
 {
     /// <summary>
-    /// Run ISP (J6): IspChecker on a copy of the example solution in the stand-in IDE, with the
+    /// Run ISP: IspChecker on a copy of the example solution in the stand-in IDE, with the
     /// stand-in verifier.
     /// </summary>
     public class RunTests : IDisposable

@@ -14,7 +14,7 @@ namespace Isp.Tests
 {
     /// <summary>
     /// The result viewers through IspPackage after a Run ISP from the toolbar on a copy of the
-    /// example solution: the source analyzer (J10) and the Java GUI (J11).
+    /// example solution: the source analyzer and the Java GUI.
     /// </summary>
     public class ViewerTests : IDisposable
     {

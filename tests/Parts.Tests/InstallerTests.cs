@@ -51,8 +51,8 @@ public class InstallerTests
         }
     }
 
-    private static readonly string J3 = typeof(PluginInstallHelper.Installer1).Assembly.Location;
-    private static readonly string J4 = typeof(MyInstallerClass).Assembly.Location;
+    private static readonly string PluginInstaller = typeof(PluginInstallHelper.Installer1).Assembly.Location;
+    private static readonly string TemplateInstaller = typeof(MyInstallerClass).Assembly.Location;
 
     private static IDictionary Install(string assembly, string source, Hashtable states)
     {
@@ -61,30 +61,30 @@ public class InstallerTests
     }
 
     [Fact]
-    public void J3_InstallThenUninstall()
+    public void Plugin_InstallThenUninstall()
     {
         using (VsFolder vs = new VsFolder())
         {
             Hashtable states = new Hashtable();
-            Assert.True((bool)Install(J3, vs.Source, states)["Installed Plugin"]);
+            Assert.True((bool)Install(PluginInstaller, vs.Source, states)["Installed Plugin"]);
             Assert.Equal(4, Directory.GetFiles(vs.Plugin).Length);
             Assert.Equal("ispPlugin.pkgdef", File.ReadAllText(Path.Combine(vs.Plugin, "ispPlugin.pkgdef")));
-            Setup.Uninstall(J3, vs.Source, states);
+            Setup.Uninstall(PluginInstaller, vs.Source, states);
             Assert.Empty((IDictionary)states.Values.Cast<object>().Single());
             Assert.False(Directory.Exists(Path.Combine(vs.Root, "vs", "Common7", "IDE", "Extensions", "GalroRen")));
         }
     }
 
     [Fact]
-    public void J4_InstallThenUninstall()
+    public void Template_InstallThenUninstall()
     {
         using (VsFolder vs = new VsFolder())
         {
             Hashtable states = new Hashtable();
-            Assert.True((bool)Install(J4, vs.Source, states)["InstalledTemplate"]);
+            Assert.True((bool)Install(TemplateInstaller, vs.Source, states)["InstalledTemplate"]);
             Assert.Equal(3, Directory.GetFiles(vs.Wizards).Length);
             Assert.Contains("ABSOLUTE_PATH = " + Path.Combine(vs.Source, "Template"), File.ReadAllText(Path.Combine(vs.Wizards, "MPI Project.vsz")));
-            Setup.Uninstall(J4, vs.Source, states);
+            Setup.Uninstall(TemplateInstaller, vs.Source, states);
             Assert.Empty((IDictionary)states.Values.Cast<object>().Single());
             Assert.Empty(Directory.GetFiles(vs.Wizards));
         }
@@ -96,43 +96,43 @@ public class InstallerTests
         using (VsFolder vs = new VsFolder())
         {
             Registry.LocalMachine.DeleteSubKeyTree(Setup.VsKey);
-            Assert.Empty(Install(J3, vs.Source, new Hashtable()));
-            Assert.Empty(Install(J4, vs.Source, new Hashtable()));
+            Assert.Empty(Install(PluginInstaller, vs.Source, new Hashtable()));
+            Assert.Empty(Install(TemplateInstaller, vs.Source, new Hashtable()));
             Assert.False(Directory.Exists(vs.Plugin));
             Assert.Empty(Directory.GetFiles(vs.Wizards));
         }
     }
 
     [Fact]
-    public void J4_IconMissing_NothingInstalledNoMarker()
+    public void Template_IconMissing_NothingInstalledNoMarker()
     {
         using (VsFolder vs = new VsFolder())
         {
             File.Delete(Path.Combine(vs.Source, "Template", "MPI Project.ico"));
-            Assert.Empty(Install(J4, vs.Source, new Hashtable()));
+            Assert.Empty(Install(TemplateInstaller, vs.Source, new Hashtable()));
             Assert.Empty(Directory.GetFiles(vs.Wizards));
         }
     }
 
     [Fact]
-    public void J4_FilesAlreadyThere_LeftAsTheyAreNoMarker()
+    public void Template_FilesAlreadyThere_LeftAsTheyAreNoMarker()
     {
         using (VsFolder vs = new VsFolder())
         {
             File.WriteAllText(Path.Combine(vs.Wizards, "MPI Project.vsdir"), "another install's");
-            Assert.Empty(Install(J4, vs.Source, new Hashtable()));
+            Assert.Empty(Install(TemplateInstaller, vs.Source, new Hashtable()));
             Assert.Equal(new[] { "MPI Project.vsdir" }, Directory.GetFiles(vs.Wizards).Select(Path.GetFileName));
             Assert.Equal("another install's", File.ReadAllText(Path.Combine(vs.Wizards, "MPI Project.vsdir")));
         }
     }
 
     [Fact]
-    public void J3_CopyFails_NoMarker()
+    public void Plugin_CopyFails_NoMarker()
     {
         using (VsFolder vs = new VsFolder())
         {
             File.Delete(Path.Combine(vs.Source, "ispPlugin.vsix"));
-            Assert.Empty(Install(J3, vs.Source, new Hashtable()));
+            Assert.Empty(Install(PluginInstaller, vs.Source, new Hashtable()));
         }
     }
 }

@@ -29,10 +29,30 @@ namespace Mivifen.Isp
             }
         }
 
+        /// <summary>
+        /// The defaults, until the IDE loads the saved values.
+        /// </summary>
+        public ToolsOptions()
+        {
+            ShowIspCompileDialog = true;
+            IspExecutablePath = Path.Combine(InstallFolder, "isp.exe");
+            IspHeaderPath = Path.Combine(InstallFolder, "include");
+            IspLibraryPath = Path.Combine(InstallFolder, "lib");
+            IspDLLPath = "isp.lib";
+            IspMPIdotNETLibraryPath = Path.Combine(InstallFolder, "MPI.dll");
+            IspUiPath = Path.Combine(InstallFolder, "ispui.jar");
+            JavaPath = "java";
+            MpishimPath = Path.Combine(InstallFolder, "mpishim.exe");
+            IspDebugCodePath = Path.Combine(InstallFolder, "include", "isp_debug.c");
+            IspPort = 9999;
+            IspReportProgress = true;
+            ExpMode = "all";
+        }
+
         [LocalizedCategory("ToolsOptions_Category_General")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_ShowIspCompileDialog")]
         [LocalizedDescription("ToolsOptions_Description_ShowIspCompileDialog")]
-        public bool ShowIspCompileDialog { get; set; } = true;
+        public bool ShowIspCompileDialog { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_General")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_UseIssueOrder")]
@@ -42,52 +62,52 @@ namespace Mivifen.Isp
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspExecutablePath")]
         [LocalizedDescription("ToolsOptions_Description_IspExecutablePath")]
-        public string IspExecutablePath { get; set; } = Path.Combine(InstallFolder, "isp.exe");
+        public string IspExecutablePath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspHeaderPath")]
         [LocalizedDescription("ToolsOptions_Description_IspHeaderPath")]
-        public string IspHeaderPath { get; set; } = Path.Combine(InstallFolder, "include");
+        public string IspHeaderPath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspLibraryPath")]
         [LocalizedDescription("ToolsOptions_Description_IspLibraryPath")]
-        public string IspLibraryPath { get; set; } = Path.Combine(InstallFolder, "lib");
+        public string IspLibraryPath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspDLLPath")]
         [LocalizedDescription("ToolsOptions_Description_IspDLLPath")]
-        public string IspDLLPath { get; set; } = "isp.lib";
+        public string IspDLLPath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspMPIdotNETLibraryPath")]
         [LocalizedDescription("ToolsOptions_Description_IspMPIdotNETLibraryPath")]
-        public string IspMPIdotNETLibraryPath { get; set; } = Path.Combine(InstallFolder, "MPI.dll");
+        public string IspMPIdotNETLibraryPath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspUiPath")]
         [LocalizedDescription("ToolsOptions_Description_IspUiPath")]
-        public string IspUiPath { get; set; } = Path.Combine(InstallFolder, "ispui.jar");
+        public string IspUiPath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_JavaPath")]
         [LocalizedDescription("ToolsOptions_Description_JavaPath")]
-        public string JavaPath { get; set; } = "java";
+        public string JavaPath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_MpishimPath")]
         [LocalizedDescription("ToolsOptions_Description_MpishimPath")]
-        public string MpishimPath { get; set; } = Path.Combine(InstallFolder, "mpishim.exe");
+        public string MpishimPath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_Paths")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspDebugCodePath")]
         [LocalizedDescription("ToolsOptions_Description_IspDebugCodePath")]
-        public string IspDebugCodePath { get; set; } = Path.Combine(InstallFolder, "include", "isp_debug.c");
+        public string IspDebugCodePath { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_IspOptions")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspPort")]
         [LocalizedDescription("ToolsOptions_Description_IspPort")]
-        public int IspPort { get; set; } = 9999;
+        public int IspPort { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_IspOptions")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspBlockingSends")]
@@ -112,7 +132,7 @@ namespace Mivifen.Isp
         [LocalizedCategory("ToolsOptions_Category_IspOptions")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_IspReportProgress")]
         [LocalizedDescription("ToolsOptions_Description_IspReportProgress")]
-        public bool IspReportProgress { get; set; } = true;
+        public bool IspReportProgress { get; set; }
 
         [LocalizedCategory("ToolsOptions_Category_IspOptions")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_ProgOutOnly")]
@@ -147,7 +167,7 @@ namespace Mivifen.Isp
         [LocalizedCategory("ToolsOptions_Category_IspOptions")]
         [LocalizedDisplayName("ToolsOptions_DisplayName_ExpMode")]
         [LocalizedDescription("ToolsOptions_Description_ExpMode")]
-        public string ExpMode { get; set; } = "all";
+        public string ExpMode { get; set; }
 
         /// <summary>
         /// ispui.jar, or null when it isn't there.
