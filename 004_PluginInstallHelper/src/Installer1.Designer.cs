@@ -42,6 +42,8 @@ namespace PluginInstallHelper
             if (installDir == null)//32 bit?
             {
                 installDir = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\VisualStudio\\10.0_Config");
+                if (installDir != null)
+                    installDir.Close();
                 installPath = "C:\\Program Files (x86)\\Microsoft Visual Studio 10.0\\Common7\\IDE\\";
                 if (System.IO.Directory.Exists(installPath) == false)
                 {
@@ -55,6 +57,7 @@ namespace PluginInstallHelper
             else
             {
                 installPath = installDir.GetValue("InstallDir") as string;
+                installDir.Close();
                 if (installPath == (object)null)
                 {
                     return String.Empty;
@@ -86,7 +89,7 @@ namespace PluginInstallHelper
                     }
                     catch (Exception ex)
                     {
-                        return;
+                        throw;
                     }
                 }
                 // Create the VisualStudioInstallPath\Extensions\GalroRen\ISP\0.3.0 directory if it does not exist
@@ -98,7 +101,7 @@ namespace PluginInstallHelper
                     }
                     catch (Exception ex)
                     {
-                        return;
+                        throw;
                     }
                 }
                 // Delete any existing files in the plugin dir
@@ -115,7 +118,7 @@ namespace PluginInstallHelper
                         }
                         catch (Exception ex)
                         {
-                            return;
+                            throw;
                         }
                     }
                 }
@@ -133,7 +136,10 @@ namespace PluginInstallHelper
                     }
                     catch (Exception ex)
                     {
-                        return;
+                        // Remove the files copied so far, then let the setup report the failure
+                        for (int j = 0; j < i; ++j)
+                            System.IO.File.Delete(System.IO.Path.Combine(DestDir, DEST_FILES[j]));
+                        throw;
                     }
                 }
 

@@ -33,6 +33,9 @@ public class MyInstallerClass : Installer
         if (ky == null)
             return;
         String csDir = ky.GetValue("InstallDir") as String;
+        ky.Close();
+        if (csDir == null)
+            return;
 
         projtDir = Path.Combine(projtDir, "Template");
         String icon = Path.Combine(projtDir, "MPI Project.ico");
@@ -121,6 +124,9 @@ public class MyInstallerClass : Installer
         if (ky == null)
             return;
         String csDir = ky.GetValue("InstallDir") as String;
+        ky.Close();
+        if (csDir == null)
+            return;
 
         String dir = Path.Combine(Path.Combine(new DirectoryInfo(csDir).Parent.Parent.FullName, "VC"), "vcprojects");
         if (!Directory.Exists(dir))

@@ -91,10 +91,17 @@ public class InstallerTests
     }
 
     [Fact]
-    public void NoVsKey_NothingInstalledNoMarker()
+    public void NoInstallDirOrNoVsKey_NothingInstalledNoMarker()
     {
         using (VsFolder vs = new VsFolder())
         {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Setup.VsKey, true))
+                key.DeleteValue("InstallDir");
+            Assert.Empty(Install(PluginInstaller, vs.Source, new Hashtable()));
+            Assert.Empty(Install(TemplateInstaller, vs.Source, new Hashtable()));
+            Hashtable installed = new Hashtable { { "MyInstallerClass", new Hashtable { { "InstalledTemplate", true } } } };
+            Setup.Uninstall(TemplateInstaller, vs.Source, installed);
+            Assert.True((bool)((IDictionary)installed["MyInstallerClass"])["InstalledTemplate"]);
             Registry.LocalMachine.DeleteSubKeyTree(Setup.VsKey);
             Assert.Empty(Install(PluginInstaller, vs.Source, new Hashtable()));
             Assert.Empty(Install(TemplateInstaller, vs.Source, new Hashtable()));
@@ -127,12 +134,13 @@ public class InstallerTests
     }
 
     [Fact]
-    public void Plugin_CopyFails_NoMarker()
+    public void Plugin_CopyFails_InstallFailsLeavingNoCopies()
     {
         using (VsFolder vs = new VsFolder())
         {
             File.Delete(Path.Combine(vs.Source, "ispPlugin.vsix"));
-            Assert.Empty(Install(PluginInstaller, vs.Source, new Hashtable()));
+            Assert.ThrowsAny<IOException>(() => Setup.Install(PluginInstaller, vs.Source, new Hashtable()));
+            Assert.Empty(Directory.GetFiles(vs.Plugin));
         }
     }
 }

@@ -750,7 +750,7 @@ namespace Mivifen.Isp
             public Dictionary<VSProject, int> GetDependentProjects(ProjectManager projectManager)
             {
                 // Starts from this project's own hierarchy, which stays null if the solution
-                // service was unavailable.
+                // service was unavailable; a null hierarchy is skipped like an unknown project.
                 List<IVsHierarchy> dependentProjects = GetDependentIVsHierarchies(new List<IVsHierarchy>(), _ivsHierarchy);
                 Dictionary<VSProject, int> result = new Dictionary<VSProject, int>();
 
@@ -760,7 +760,7 @@ namespace Mivifen.Isp
                 foreach (IVsHierarchy p in dependentProjects)
                 {
                     depProject = null;
-                    if (ErrorHandler.Failed(p.GetProperty(
+                    if (p == null || ErrorHandler.Failed(p.GetProperty(
                             VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out pVar)))
                         pVar = null;
 

@@ -679,8 +679,6 @@ namespace Mivifen.Isp
                         _MPIDLLReferencePathBackup = reference.Path;
                         _MPIDLLReferenceNameBackup = reference.Name;
                     }
-                    // If no reference matched, nothing is backed up or removed, but the new
-                    // reference is still added below.
                     _changedReference = true;
                     reference.Remove();
                     break;
@@ -689,6 +687,13 @@ namespace Mivifen.Isp
 
             //Add New reference
             Reference newRef = refs.Add(dllPath.FullName);
+            if (!_changedReference)
+            {
+                // No reference matched: restoring removes the added one and re-adds nothing
+                _MPIDLLReferencePathBackup = null;
+                _MPIDLLReferenceNameBackup = newRef.Name;
+                _changedReference = true;
+            }
         }
 
         public void RestoreReferences()
@@ -699,14 +704,15 @@ namespace Mivifen.Isp
                 References refs = dotNetProject.References;
                 foreach (Reference reference in refs)
                 {
-                    // Removes the reference by the backed-up name, then re-adds the original path.
+                    // Removes the reference by the backed-up name, then re-adds the original path, if any.
                     if (_MPIDLLReferenceNameBackup == reference.Name)
                     {
                         reference.Remove();
                         break;
                     }
                 }
-                refs.Add(_MPIDLLReferencePathBackup);
+                if (_MPIDLLReferencePathBackup != null)
+                    refs.Add(_MPIDLLReferencePathBackup);
                 _changedReference = false;
             }
         }
