@@ -1,6 +1,6 @@
 // Stand-in for Visual Studio: the IDE's project objects behind Project.Object (VCProject,
 // VCConfiguration, IVCCollection, the tools, VCDebugSettings, VCPlatform, VSLangProj's VSProject,
-// References, Reference). 002 declares these as embedded interop interfaces ([TypeIdentifier]),
+// References, Reference). ispPlugin declares these as embedded interop interfaces ([TypeIdentifier]),
 // which no other assembly can compile against, and reaches the IDE's COM objects through them by
 // member name; so the stand-in's objects are reached the same way: each is handed out as a proxy
 // (ComObject) that can be cast to the interfaces it names and calls the object's member of the
@@ -22,7 +22,7 @@ using EnvDTE;
 
 namespace VisualStudio.Projects
 {
-    /// <summary>The proxy through which 002 reaches a stand-in object, as through IDispatch.</summary>
+    /// <summary>The proxy through which ispPlugin reaches a stand-in object, as through IDispatch.</summary>
     public class ComObject : RealProxy, IRemotingTypeInfo
     {
         private const string VC = "Microsoft.VisualStudio.VCProjectEngine.";
