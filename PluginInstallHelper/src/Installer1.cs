@@ -30,20 +30,20 @@ namespace PluginInstallHelper
 
         private string GetVSInstallPath()
         {
-            Microsoft.Win32.RegistryKey installDir;
+            Microsoft.Win32.RegistryKey vsKey;
 
             // Get the VS Instal directory
             // In 64bit, the install path can be found at HKLM
             // in 32 bit, the path can be found at HKCU
 
             // Check if it is 64bit - Check if HKLM!=null
-            installDir = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\VisualStudio\\10.0");
+            vsKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\VisualStudio\\10.0");
             string installPath;
-            if (installDir == null)//32 bit?
+            if (vsKey == null)//32 bit?
             {
-                installDir = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\VisualStudio\\10.0_Config");
-                if (installDir != null)
-                    installDir.Close();
+                vsKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\VisualStudio\\10.0_Config");
+                if (vsKey != null)
+                    vsKey.Close();
                 installPath = "C:\\Program Files (x86)\\Microsoft Visual Studio 10.0\\Common7\\IDE\\";
                 if (System.IO.Directory.Exists(installPath) == false)
                 {
@@ -56,9 +56,9 @@ namespace PluginInstallHelper
             }
             else
             {
-                installPath = installDir.GetValue("InstallDir") as string;
-                installDir.Close();
-                if (installPath == (object)null)
+                installPath = vsKey.GetValue("InstallDir") as string;
+                vsKey.Close();
+                if (installPath == null)
                 {
                     return String.Empty;
                 }
@@ -74,7 +74,7 @@ namespace PluginInstallHelper
 
 
             // Get the directory to which the VS is installed
-            String vsInstallDir = GetVSInstallPath(); ;
+            String vsInstallDir = GetVSInstallPath();
             if (vsInstallDir == String.Empty) //VS not found, nothing to copy
             {
             }
@@ -105,11 +105,11 @@ namespace PluginInstallHelper
                     }
                 }
                 // Delete any existing files in the plugin dir
-                string DestDir = vsInstallDir + "Extensions\\GalroRen\\ISP\\0.3.0";
-                if (System.IO.Directory.GetFiles(DestDir).Count() > 0)
+                string destDir = vsInstallDir + "Extensions\\GalroRen\\ISP\\0.3.0";
+                if (System.IO.Directory.GetFiles(destDir).Count() > 0)
                 {
                     //Get files in the plugin folder
-                    String[] existingFiles = System.IO.Directory.GetFiles(DestDir);
+                    String[] existingFiles = System.IO.Directory.GetFiles(destDir);
                     foreach (String file in existingFiles)
                     {
                         try
@@ -132,13 +132,13 @@ namespace PluginInstallHelper
                     // copy file
                     try
                     {
-                        System.IO.File.Copy(System.IO.Path.Combine(sourceDir, sourceFile), System.IO.Path.Combine(DestDir, destFile));
+                        System.IO.File.Copy(System.IO.Path.Combine(sourceDir, sourceFile), System.IO.Path.Combine(destDir, destFile));
                     }
                     catch (Exception ex)
                     {
                         // Remove the files copied so far, then let the setup report the failure
                         for (int j = 0; j < i; ++j)
-                            System.IO.File.Delete(System.IO.Path.Combine(DestDir, DEST_FILES[j]));
+                            System.IO.File.Delete(System.IO.Path.Combine(destDir, DEST_FILES[j]));
                         throw;
                     }
                 }

@@ -23,28 +23,28 @@ public class MyInstallerClass : Installer
         // Clear any stale marker first, so every early return below leaves none.
         savedState.Remove("InstalledTemplate");
 
-        String projtDir = Context.Parameters["InstallPath"];
+        String templateDir = Context.Parameters["InstallPath"];
         // A trailing pair of backslashes is cut off, e.g. "C:\App\\" becomes "C:\App", before
         // "Template" is appended.
-        if (projtDir.EndsWith(@"\\"))
-                projtDir = projtDir.Substring(0, projtDir.Length - 2);
+        if (templateDir.EndsWith(@"\\"))
+                templateDir = templateDir.Substring(0, templateDir.Length - 2);
 
-        RegistryKey ky = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\10.0");
-        if (ky == null)
+        RegistryKey vsKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\10.0");
+        if (vsKey == null)
             return;
-        String csDir = ky.GetValue("InstallDir") as String;
-        ky.Close();
-        if (csDir == null)
+        String vsInstallDir = vsKey.GetValue("InstallDir") as String;
+        vsKey.Close();
+        if (vsInstallDir == null)
             return;
 
-        projtDir = Path.Combine(projtDir, "Template");
-        String icon = Path.Combine(projtDir, "MPI Project.ico");
+        templateDir = Path.Combine(templateDir, "Template");
+        String icon = Path.Combine(templateDir, "MPI Project.ico");
         if (!File.Exists(icon))
             return;
 
         // Two parents up from InstallDir, then VC\vcprojects, is the folder where the IDE lists
         // C++ project wizards.
-        String dir = Path.Combine(Path.Combine(new DirectoryInfo(csDir).Parent.Parent.FullName, "VC"), "vcprojects");
+        String dir = Path.Combine(Path.Combine(new DirectoryInfo(vsInstallDir).Parent.Parent.FullName, "VC"), "vcprojects");
         if (!Directory.Exists(dir))
             return;
 
@@ -64,7 +64,7 @@ public class MyInstallerClass : Installer
                 sw.WriteLine("Param=\"WIZARD_NAME = MPI Project\"");
                 // The wizard loads its template files from this folder, so it must match the
                 // folder the icon was checked in.
-                sw.WriteLine(String.Format("Param=\"ABSOLUTE_PATH = {0}\"", projtDir));
+                sw.WriteLine(String.Format("Param=\"ABSOLUTE_PATH = {0}\"", templateDir));
                 sw.WriteLine("Param=\"CONSOLE_TYPE_ONLY = true\"");
                 sw.WriteLine("Param=\"WIZARD_ID = 75\"");
             }
@@ -120,15 +120,15 @@ public class MyInstallerClass : Installer
         if (!savedState.Contains("InstalledTemplate"))
             return;
 
-        RegistryKey ky = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\10.0");
-        if (ky == null)
+        RegistryKey vsKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\10.0");
+        if (vsKey == null)
             return;
-        String csDir = ky.GetValue("InstallDir") as String;
-        ky.Close();
-        if (csDir == null)
+        String vsInstallDir = vsKey.GetValue("InstallDir") as String;
+        vsKey.Close();
+        if (vsInstallDir == null)
             return;
 
-        String dir = Path.Combine(Path.Combine(new DirectoryInfo(csDir).Parent.Parent.FullName, "VC"), "vcprojects");
+        String dir = Path.Combine(Path.Combine(new DirectoryInfo(vsInstallDir).Parent.Parent.FullName, "VC"), "vcprojects");
         if (!Directory.Exists(dir))
             return;
 

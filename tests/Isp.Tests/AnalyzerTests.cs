@@ -128,7 +128,7 @@ DEADLOCK 2
         {
             IspStepper stepper = new IspStepper(ParseLog(Log), false);
             Assert.Null(stepper.NextInterleaving());
-            Assert.Equal(Resources.SourceAnaylzer_NoNextInterleavings, stepper.NextInterleaving());
+            Assert.Equal(Resources.SourceAnalyzer_NoNextInterleavings, stepper.NextInterleaving());
             Assert.True(stepper.Deadlocked);
 
             Assert.Null(stepper.NextTransition());

@@ -136,9 +136,9 @@ namespace Isp.Tests
         public void OptionsGiveTheJarOnlyWhenItIsThere()
         {
             ToolsOptions page = new ToolsOptions { IspUiPath = Path.Combine(_folder, "ispui.jar") };
-            Assert.Null(page.Get_IspUiPath);
+            Assert.Null(page.IspUiFile);
             File.WriteAllText(page.IspUiPath, "");
-            Assert.Equal(page.IspUiPath, page.Get_IspUiPath.FullName);
+            Assert.Equal(page.IspUiPath, page.IspUiFile.FullName);
         }
 
         private static string[] Names(IEnumerable<Project> projects) { return projects.Select(p => p.Name).ToArray(); }

@@ -179,7 +179,7 @@ namespace Isp.Tests
             _isp.Run(2);
 
             Assert.Equal(42, _isp.ExitCode);
-            Assert.Equal(Utils.StringFormat(Resources.IspEditCode_Unknown, 42), _isp.ExitCodeString);
+            Assert.Equal(Utils.StringFormat(Resources.IspExitCode_Unknown, 42), _isp.ExitCodeString);
             Assert.Equal(Utils.StringFormat(Resources.IspStatus_StatusBar_Error, 42, _isp.ExitCodeString), _ide.Dte.StatusBar.Text);
         }
 

@@ -193,7 +193,7 @@ namespace Mivifen.Isp
                 {
                     if (_next[rank] == null)
                     {
-                        string line = _server.PeakNextEnvelope(rank);
+                        string line = _server.PeekNextEnvelope(rank);
                         _next[rank] = line == null ? null : Envelope.Parse(line);
                     }
                     if (_next[rank] != null && _next[rank].IssueIndex >= 0 && (next == null || _next[rank].IssueIndex < next.IssueIndex))

@@ -80,7 +80,7 @@ namespace Mivifen.Isp
         }
 
         // reads a copy of the next control envelope for a rank
-        public string PeakNextEnvelope(int rank)
+        public string PeekNextEnvelope(int rank)
         {
             int i = _rankToId[rank];
             if (!_nextEnvelopesFilled[i])

@@ -122,7 +122,7 @@ namespace Mivifen.Isp {
         }
 
         /// <summary>
-        ///     Method called by the dbgManager to set the interleaving. Includes inital
+        ///     Method called by the Debugger to set the interleaving. Includes initial
         ///     setup for user experience and needed data structures.
         /// </summary>
         /// <param name="interleaving">The interleaving to show</param>
@@ -206,7 +206,7 @@ namespace Mivifen.Isp {
         }
 
         /// <summary>
-        ///     Method called by the dbgManager to add the rank to pids when the
+        ///     Method called by the Debugger to add the rank to pids when the
         ///     interleaving is extended.
         /// </summary>
         /// <param name="rankToPid">The mapping of ranks to pids</param>
@@ -235,8 +235,8 @@ namespace Mivifen.Isp {
         }
 
         /// <summary>
-        ///     Method called by dbgManager to set the current transition.  Will recolor
-        ///     all previous tranistions to difuse the difference between past and present.
+        ///     Method called by the Debugger to set the current transition.  Will recolor
+        ///     all previous transitions to diffuse the difference between past and present.
         /// </summary>
         /// <param name="transition">Current transition</param>
         public void SetTransition(Envelope transition) {
@@ -289,7 +289,7 @@ namespace Mivifen.Isp {
         }
 
         /// <summary>
-        ///     The 'Next Transition' button event handler.  Notifying the DbgManager that
+        ///     The 'Next Transition' button event handler.  Notifying the Debugger that
         ///     the user is ready to move on to the next transition.
         /// </summary>
         /// <param name="sender">sender of the event</param>
@@ -300,7 +300,7 @@ namespace Mivifen.Isp {
         }
 
         /// <summary>
-        ///     The locked rank changed event handler.  Notifies the dbgManager that 
+        ///     The locked rank changed event handler.  Notifies the Debugger that 
         ///     there has been a change in ranks so that it may in turn notify the user
         ///     via the various debug engines.
         /// </summary>
@@ -318,7 +318,7 @@ namespace Mivifen.Isp {
         }
 
         /// <summary>
-        ///     TreeView double clicked event handler.  Notifies the DbgManager that the 
+        ///     TreeView double clicked event handler.  Notifies the Debugger that the 
         ///     user double clicked a node in the treeview.
         /// </summary>
         /// <param name="sender">sender of the event</param>
@@ -326,11 +326,11 @@ namespace Mivifen.Isp {
         private void TreeView_DoubleClicked(object sender, EventArgs e) {
             // The sender is the TreeView itself. The clicked item is its SelectedNode, which is
             // null when nothing is selected.
-            TreeView node = sender as TreeView;
-            if (node == null || node.SelectedNode == null)
+            TreeView treeView = sender as TreeView;
+            if (treeView == null || treeView.SelectedNode == null)
                 return;
 
-            Envelope transition = node.SelectedNode.Tag as Envelope;
+            Envelope transition = treeView.SelectedNode.Tag as Envelope;
             // Rank header nodes carry no Tag, so double-clicking them is ignored.
             if (transition == null)
                 return;

@@ -43,7 +43,7 @@ namespace Mivifen.Isp
 
         public string ExitCodeString
         {
-            get { return Resources.ResourceManager.GetString("IspExitCode_" + ExitCode, Resources.Culture) ?? Utils.StringFormat(Resources.IspEditCode_Unknown, ExitCode); }
+            get { return Resources.ResourceManager.GetString("IspExitCode_" + ExitCode, Resources.Culture) ?? Utils.StringFormat(Resources.IspExitCode_Unknown, ExitCode); }
         }
 
         public int NumberProcesses { get; private set; }

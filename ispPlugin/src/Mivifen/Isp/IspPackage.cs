@@ -378,7 +378,7 @@ namespace Mivifen.Isp {
 				}
 
 				// Find the full path for ispui.jar file
-				FileInfo ispUiPath = options.Get_IspUiPath;
+				FileInfo ispUiPath = options.IspUiFile;
 				if(ispUiPath == null) {
 					Utils.MessageBox(null, Utils.StringFormat(Resources.Message_CannotFindFile, "ispui.jar"), MessageBoxIcon.Error);
 					return;
@@ -389,7 +389,7 @@ namespace Mivifen.Isp {
 					try {
 						try {
 							using(Process process = new Process()) {
-								process.StartInfo.FileName = options.Get_JavaPath;
+								process.StartInfo.FileName = options.JavaExecutable;
 								// Limits the viewer's heap to 256 MB; both paths are quoted so
 								// spaces are allowed.
 								process.StartInfo.Arguments = Utils.StringFormat("-Xmx256m -jar \"{0}\" \"{1}\"", ispUiPath.FullName, _isp.LogFile);

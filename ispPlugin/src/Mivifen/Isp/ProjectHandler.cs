@@ -373,10 +373,10 @@ namespace Mivifen.Isp
                 }
                 string includePathsAll = _vcCompilerTool.AdditionalIncludeDirectories;
 
-                VCPlatform proj = _vcActiveConfiguration.Platform as VCPlatform;
-                if (proj != null)
+                VCPlatform platform = _vcActiveConfiguration.Platform as VCPlatform;
+                if (platform != null)
                 {
-                    includePathsAll = includePathsAll + ";" + proj.IncludeDirectories;
+                    includePathsAll = includePathsAll + ";" + platform.IncludeDirectories;
                 }
                 string[] includePaths = includePathsAll.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < includePaths.Length; ++i)

@@ -75,7 +75,7 @@ namespace Mivifen.Isp
             if (activeConfigName != _activeConfigName) return true;
 
             // Counting matches catches outputs that were in the snapshot but are no longer listed.
-            int MatchCount = 0;
+            int matchCount = 0;
             foreach (OutputGroup og in activeConfiguration.OutputGroups)
             {
                 if (og.CanonicalName == "Symbols") continue;
@@ -87,7 +87,7 @@ namespace Mivifen.Isp
                         if (!_lastModifiedDates.ContainsKey(builtFilename.ToUpperInvariant())) return true;
                         FileInfo fi = new FileInfo(builtFilename);
                         if (_lastModifiedDates[builtFilename.ToUpperInvariant()] != fi.LastWriteTimeUtc) return true;
-                        MatchCount++;
+                        matchCount++;
                     }
                     catch
                     {
@@ -96,7 +96,7 @@ namespace Mivifen.Isp
             }
             // Files listed twice are counted twice but stored once, so duplicate URLs also report
             // a change.
-            if (MatchCount != _lastModifiedDates.Count) return true;
+            if (matchCount != _lastModifiedDates.Count) return true;
             return false;
         }
     }

@@ -53,9 +53,9 @@ namespace Mivifen.Isp {
             }
         }
         
-        internal static string IspEditCode_Unknown {
+        internal static string IspExitCode_Unknown {
             get {
-                return ResourceManager.GetString("IspEditCode_Unknown", resourceCulture);
+                return ResourceManager.GetString("IspExitCode_Unknown", resourceCulture);
             }
         }
         
@@ -521,9 +521,9 @@ namespace Mivifen.Isp {
             }
         }
         
-        internal static string SourceAnaylzer_NoNextInterleavings {
+        internal static string SourceAnalyzer_NoNextInterleavings {
             get {
-                return ResourceManager.GetString("SourceAnaylzer_NoNextInterleavings", resourceCulture);
+                return ResourceManager.GetString("SourceAnalyzer_NoNextInterleavings", resourceCulture);
             }
         }
         

@@ -173,7 +173,7 @@ namespace Mivifen.Isp
         /// ispui.jar, or null when it isn't there.
         /// </summary>
         [Browsable(false)]
-        public FileInfo Get_IspUiPath
+        public FileInfo IspUiFile
         {
             get { return File.Exists(IspUiPath) ? new FileInfo(IspUiPath) : null; }
         }
@@ -182,7 +182,7 @@ namespace Mivifen.Isp
         /// The java executable; an empty setting means the one on the PATH.
         /// </summary>
         [Browsable(false)]
-        public string Get_JavaPath
+        public string JavaExecutable
         {
             get { return string.IsNullOrEmpty(JavaPath) ? "java" : JavaPath; }
         }
