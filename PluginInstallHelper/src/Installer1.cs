@@ -83,26 +83,12 @@ namespace PluginInstallHelper
                 // Create the VisualStudioInstallPath\Extensions directory if it does not exist
                 if (System.IO.File.Exists(vsInstallDir + "Extensions") == false)
                 {
-                    try
-                    {
-                        System.IO.Directory.CreateDirectory(vsInstallDir + "Extensions");
-                    }
-                    catch (Exception ex)
-                    {
-                        throw;
-                    }
+                    System.IO.Directory.CreateDirectory(vsInstallDir + "Extensions");
                 }
                 // Create the VisualStudioInstallPath\Extensions\GalroRen\ISP\0.3.0 directory if it does not exist
                 if (System.IO.File.Exists(vsInstallDir + "Extensions\\GalroRen\\ISP\\0.3.0") == false)
                 {
-                    try
-                    {
-                        System.IO.Directory.CreateDirectory(vsInstallDir + "Extensions\\GalroRen\\ISP\\0.3.0");
-                    }
-                    catch (Exception ex)
-                    {
-                        throw;
-                    }
+                    System.IO.Directory.CreateDirectory(vsInstallDir + "Extensions\\GalroRen\\ISP\\0.3.0");
                 }
                 // Delete any existing files in the plugin dir
                 string destDir = vsInstallDir + "Extensions\\GalroRen\\ISP\\0.3.0";
@@ -112,14 +98,7 @@ namespace PluginInstallHelper
                     String[] existingFiles = System.IO.Directory.GetFiles(destDir);
                     foreach (String file in existingFiles)
                     {
-                        try
-                        {
-                            System.IO.File.Delete(file);
-                        }
-                        catch (Exception ex)
-                        {
-                            throw;
-                        }
+                        System.IO.File.Delete(file);
                     }
                 }
 

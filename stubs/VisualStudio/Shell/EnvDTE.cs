@@ -135,7 +135,6 @@ namespace EnvDTE
 
         public string Name { get; private set; }
         public object Value { get; set; }
-        public short NumIndices { get { return 0; } }
     }
 
     public partial class Properties : IEnumerable

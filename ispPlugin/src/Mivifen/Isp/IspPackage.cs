@@ -491,8 +491,8 @@ namespace Mivifen.Isp {
 						_toolbarButton_Configuration.Enabled = true;
 						// While a viewer thread is still alive its button stays off, so only one
 						// of each viewer can run.
-						_toolbarButton_JavaGui.Enabled = (_javaThread == null || (_javaThread != null && !_javaThread.IsAlive));
-						_toolbarButton_SourceAnalyzer.Enabled = (_sourceThread == null || (_sourceThread != null && !_sourceThread.IsAlive));
+						_toolbarButton_JavaGui.Enabled = (_javaThread == null || !_javaThread.IsAlive);
+						_toolbarButton_SourceAnalyzer.Enabled = (_sourceThread == null || !_sourceThread.IsAlive);
 
 						// A running viewer takes priority over the exit code on the short status
 						// text.
@@ -534,14 +534,14 @@ namespace Mivifen.Isp {
 						_toolbarButton_RunIsp.Text = "Run ISP";
 						_toolbarButton_Configuration.Enabled = true;
 						_toolbarButton_JavaGui.Enabled = false;
-						_toolbarButton_SourceAnalyzer.Enabled = (_sourceThread == null || (_sourceThread != null && !_sourceThread.IsAlive));
+						_toolbarButton_SourceAnalyzer.Enabled = (_sourceThread == null || !_sourceThread.IsAlive);
 						_toolbarButton_Status.Text = Resources.IspShortStatus_JavaGuiRunning;
 						break;
 					case ButtonState.RunningSourceAnalyzer:
 						_toolbarButton_RunIsp.Enabled = false;
 						_toolbarButton_RunIsp.Text = "Run ISP";
 						_toolbarButton_Configuration.Enabled = true;
-						_toolbarButton_JavaGui.Enabled = (_javaThread == null || (_javaThread != null && !_javaThread.IsAlive));
+						_toolbarButton_JavaGui.Enabled = (_javaThread == null || !_javaThread.IsAlive);
 						_toolbarButton_SourceAnalyzer.Enabled = false;
 						_toolbarButton_Status.Text = Resources.IspShortStatus_SourceAnalyzerRunning;
 						break;

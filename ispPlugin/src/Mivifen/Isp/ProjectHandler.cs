@@ -177,33 +177,13 @@ namespace Mivifen.Isp
         {
             // For VC the linker output may be relative or macro-based, so the search below tries
             // the raw path, then $(OutDir), then $(ProjectDir)$(OutDir).
-            string Filename; ;
+            string Filename;
             if (_type == ProjType.VC)
             {
                 Filename = _vcActiveConfiguration.Evaluate(Linker_OutputFile).Trim();
             }
             else
             {
-                // These lists are filled but never read; each property read is wrapped because
-                // some DTE properties throw on access.
-                List<string> debugList = new List<string>();
-                List<string> debugList2 = new List<string>();
-                foreach (EnvDTE.Property p in _project.Properties)
-                {
-                    if (p.NumIndices == 0)  // skip indexed properties
-                    {
-                        try { debugList.Add(p.Name + ": " + p.Value.ToString()); }
-                        catch (Exception) { }
-                    }
-                }
-                foreach (EnvDTE.Property p in _project.ConfigurationManager.ActiveConfiguration.Properties)
-                {
-                    if (p.NumIndices == 0)  // skip indexed properties
-                    {
-                        try { debugList2.Add(p.Name + ": " + p.Value.ToString()); }
-                        catch (Exception) { }
-                    }
-                }
                 // A plain concatenation: FullPath must end in a separator and OutputPath must be
                 // relative and end in one, e.g. "C:\p\" + "bin\Debug\" + "app.exe".
                 Filename = _project.Properties.Item("FullPath").Value.ToString() + _project.ConfigurationManager.ActiveConfiguration.Properties.Item("OutputPath").Value.ToString()
@@ -278,8 +258,7 @@ namespace Mivifen.Isp
         {
             if (_type != ProjType.VC)
             {
-                string projpath = _project.Properties.Item("FullPath").Value.ToString() + _project.ConfigurationManager.ActiveConfiguration.Properties.Item("OutputPath").Value.ToString();
-                return projpath;
+                return _project.Properties.Item("FullPath").Value.ToString() + _project.ConfigurationManager.ActiveConfiguration.Properties.Item("OutputPath").Value.ToString();
             }
             else
             {
